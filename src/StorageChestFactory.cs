@@ -411,6 +411,8 @@ namespace GarreRel.FatePermanentStorage
             StorageRoomDoor door = body.AddComponent<StorageRoomDoor>();
             door.Init(manager);
             body.SetActive(true);
+            LabelEntrance(body);
+            AddEntranceExtras(body);
             return door;
         }
 
@@ -545,7 +547,7 @@ namespace GarreRel.FatePermanentStorage
             PermanentStoragePlugin.Log.LogInfo("Storage entrance labelled 'Storage Room' (" + (relabelled > 0 ? relabelled + " existing tag(s)" : "new tag") + ").");
         }
 
-        // A dynamic font and a TextMesh that only our own StorageTagBillboard turns camera-facing, so
+        // A dynamic font and a TextMesh that only our own StorageChestNameplate turns camera-facing, so
         // the result reads the same as the game's tags without depending on any of them.
         private static void AddOwnTag(GameObject go)
         {
@@ -573,7 +575,7 @@ namespace GarreRel.FatePermanentStorage
                 text.alignment = TextAlignment.Center;
                 text.color = new Color(1f, 0.93f, 0.76f);
 
-                tag.AddComponent<StorageTagBillboard>();
+                tag.AddComponent<StorageChestNameplate>();
 
                 MeshRenderer renderer = tag.GetComponent<MeshRenderer>();
                 if (renderer != null)

@@ -403,6 +403,7 @@ namespace GarreRel.FatePermanentStorage
             // Placement runs every tick so mouse tracking, rotation and clicks are not missed
             // between the periodic checks.
             UpdateChestPlacement();
+            UpdateChestHintUI();
 
             // If the player is back inside the room's bounds while not marked inside,
             // rebuild the room and resume inside it, exactly like a save/reload does.
@@ -738,7 +739,7 @@ namespace GarreRel.FatePermanentStorage
                 if (string.IsNullOrEmpty(c.id))
                 {
                     // Records without an id get a fresh one before registration.
-                    c.id = NextChestId(valid);
+                    c.id = NextChestId(file.chests);
                 }
                 if (!ids.Add(c.id))
                 {
@@ -808,7 +809,7 @@ namespace GarreRel.FatePermanentStorage
             int highest = 0;
             foreach (StorageChestRecord record in records)
             {
-                if (record == null) continue;
+                if (record == null || record.id == null) continue;
                 int index = record.id.LastIndexOf('_');
                 int number;
                 if (index >= 0 && int.TryParse(record.id.Substring(index + 1), out number) && number > highest)

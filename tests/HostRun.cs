@@ -1,0 +1,47 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace GarreRel.FatePermanentStorage.Tests
+{
+    /// <summary>Runs the host example as its own process, the plugin loaded as BepInEx would, and feeds it player actions.</summary>
+    public sealed class HostRun
+    {
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "fps-" + Guid.NewGuid().ToString("N"));
+        public string ConfigFolder => Path.Combine(Folder, "config");
+        public string SaveFolder => Path.Combine(Folder, "saves");
+        public string ConfigFile => File.ReadAllText(Path.Combine(ConfigFolder, "garrerel.fate.permanentstorage.cfg"));
+        public string SaveFile(string slot = "1") => File.ReadAllText(Path.Combine(SaveFolder, "FatePermanentStorage_" + slot + ".json"));
+
+        public HostRun()
+        {
+            Directory.CreateDirectory(ConfigFolder);
+            Directory.CreateDirectory(SaveFolder);
+        }
+
+        public void WriteConfig(string text) => File.WriteAllText(Path.Combine(ConfigFolder, "garrerel.fate.permanentstorage.cfg"), text);
+
+        public void WriteSave(string json, string slot = "1") => File.WriteAllText(Path.Combine(SaveFolder, "FatePermanentStorage_" + slot + ".json"), json);
+
+        /// <summary>Starts the host in the scene with the arguments, types the lines and quits; returns all it printed.</summary>
+        public string Run(string arguments, params string[] lines)
+        {
+            string host = Path.Combine(AppContext.BaseDirectory, "Host.dll");
+            var start = new ProcessStartInfo("dotnet", "\"" + host + "\" " + arguments + " --config \"" + ConfigFolder + "\" --saves \"" + SaveFolder + "\"")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                WorkingDirectory = Folder,
+            };
+            using Process process = Process.Start(start);
+            var error = process.StandardError.ReadToEndAsync();
+            var output = process.StandardOutput.ReadToEndAsync();
+            foreach (string line in lines) process.StandardInput.WriteLine(line);
+            process.StandardInput.WriteLine("quit");
+            process.StandardInput.Close();
+            if (!process.WaitForExit(120000)) { process.Kill(); throw new TimeoutException(output.Result); }
+            return output.Result + error.Result;
+        }
+    }
+}
