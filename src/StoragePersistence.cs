@@ -206,7 +206,7 @@ namespace GarreRel.FatePermanentStorage
                         // those chests survive.
                         foreach (StorageChestRecord oldRecord in existing.chests)
                         {
-                            if (oldRecord != null && !file.chests.Exists(current => current != null && current.id == oldRecord.id)) file.chests.Add(oldRecord);
+                            if (oldRecord != null && !string.IsNullOrEmpty(oldRecord.id) && !file.chests.Exists(current => current != null && current.id == oldRecord.id)) file.chests.Add(oldRecord);
                         }
                     }
                 }

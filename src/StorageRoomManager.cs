@@ -2443,7 +2443,6 @@ namespace GarreRel.FatePermanentStorage
             }
             // Items that could not be loaded into the proxy stay in the record.
             saved.AddRange(overflow);
-            overflow.Clear();
             openChest.Record.items = saved;
         }
 

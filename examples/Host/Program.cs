@@ -79,8 +79,11 @@ namespace Host
                 case "kill": GameStandIn.KillMimic(); break;
                 case "pickup": GameStandIn.PickUp(); break;
                 case "save": GameStandIn.Save(); break;
+                case "destroy": UnityEngine.Object.Destroy(GameObject.Find(rest)); break;
                 case "menu":
                     if (words.Length == 1) foreach (string entry in FateModMenu.ModMenu.Instance.List()) Console.WriteLine("[Menu] " + entry);
+                    else if (rest.EndsWith("\"") && rest.IndexOf('"') < rest.Length - 1)
+                        FateModMenu.ModMenu.Instance.Set(rest.Substring(0, rest.IndexOf('"')).Trim(), rest.Substring(rest.IndexOf('"') + 1, rest.Length - rest.IndexOf('"') - 2));
                     else FateModMenu.ModMenu.Instance.Set(string.Join(" ", words, 1, words.Length - 2), words[words.Length - 1]);
                     break;
                 case "rebind": FateRebind.RebindPlugin.Instance.Rebind("garrerel.fate.permanentstorage.rotatechest", (KeyCode)Enum.Parse(typeof(KeyCode), rest)); break;
@@ -88,7 +91,7 @@ namespace Host
                     ConfigFile file = Chainloader.Plugins.Find(p => p.Info.GUID == GarreRel.FatePermanentStorage.PermanentStoragePlugin.Guid).Config;
                     file[words[1].Replace('_', ' '), words[2]].SetSerializedValue(string.Join(" ", words, 3, words.Length - 3));
                     break;
-                case "status": Console.WriteLine(GameStandIn.Status()); return;
+                case "status": Console.WriteLine(GameStandIn.Status() + "\nclipboard: " + GUIUtility.systemCopyBuffer); return;
                 default: Console.WriteLine("! unknown action"); return;
             }
             Frames(1);

@@ -209,14 +209,17 @@ namespace Tableflip
             PlayerUI.Instance.CloseTabs();
         }
 
-        /// <summary>Kills the nearest living Mimic, spawning one beside the player when none is alive.</summary>
+        /// <summary>
+        /// Kills the nearest Mimic within 3 m, spawning one beside the player when there is none;
+        /// a Mimic already dead there dies again (its Die runs a second time).
+        /// </summary>
         public static void KillMimic()
         {
             Vector3 at = Player.PlayerChar.transform.position;
             Monster mimic = null;
             foreach (Monster monster in UnityEngine.Object.FindObjectsOfType<Monster>())
             {
-                if (monster.IsMimic() && !monster.isDead
+                if (monster.IsMimic() && Vector3.Distance(at, monster.transform.position) <= 3f
                     && (mimic == null || Vector3.Distance(at, monster.transform.position) < Vector3.Distance(at, mimic.transform.position)))
                     mimic = monster;
             }
@@ -286,7 +289,28 @@ namespace Tableflip
                 + "\ninventory: " + (items.Count > 0 ? string.Join(", ", items) : "empty")
                 + "\nstash: " + (inventory.openStash != null ? inventory.Describe(inventory.openStash) : "closed")
                 + "\nprompt: " + (PromptUI.Instance.isOpen ? PromptUI.Instance.text.Replace("\n", " ") : "none")
-                + "\nlocation: " + PlayerUI.Instance.locationText;
+                + "\nlocation: " + PlayerUI.Instance.locationText
+                + "\nnameplates: " + Nameplates(p)
+                + "\nicons: " + string.Join(", ", player.inventory.ConvertAll(Icon));
+        }
+
+        /// <summary>The world-space texts on show (nameplates, labels), nearest first.</summary>
+        private static string Nameplates(Vector3 from)
+        {
+            List<TMPro.TextMeshPro> texts = new List<TMPro.TextMeshPro>(UnityEngine.Object.FindObjectsOfType<TMPro.TextMeshPro>());
+            texts.Sort((a, b) => Vector3.Distance(from, a.transform.position).CompareTo(Vector3.Distance(from, b.transform.position)));
+            return string.Join(", ", texts.ConvertAll(text => text.text));
+        }
+
+        /// <summary>The icon the inventory shows for an item: the FateDB.spriteStash sprite named by its iconName, with its size.</summary>
+        private static string Icon(Item item)
+        {
+            foreach (Sprite sprite in FateDB.Instance.spriteStash ?? new Sprite[0])
+            {
+                if (sprite != null && item.data != null && sprite.name == item.data.iconName)
+                    return sprite.name + " " + sprite.rect.width + "x" + sprite.rect.height;
+            }
+            return "none";
         }
 
         private static void ShowItemTooltip(Item item)

@@ -1,7 +1,6 @@
 // Stand-in for the game (Tableflip): the save slot and the game save's pre-save tasks; not the game's code.
 using System;
 using System.Collections.Generic;
-using UnityEngine;
 
 namespace Tableflip
 {

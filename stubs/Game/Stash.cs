@@ -21,8 +21,6 @@ namespace Tableflip
         private void Awake()
         {
             items = new List<Item>();
-            if (string.IsNullOrEmpty(InteractableName))
-                InteractableName = "Stash";
         }
 
         private void Start()
