@@ -76,10 +76,6 @@ namespace UnityEngine
             return StandIn.MouseDown(button);
         }
 
-        public static bool GetMouseButton(int button)
-        {
-            return StandIn.MouseDown(button);
-        }
     }
 
     public enum KeyCode

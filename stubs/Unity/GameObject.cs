@@ -280,11 +280,6 @@ namespace UnityEngine
 
         // ---- Engine internals ----
 
-        internal void SetActiveSelfRaw(bool value)
-        {
-            activeSelfValue = value;
-        }
-
         /// <summary>Runs the messages that the current state calls for on this object and every descendant.</summary>
         internal void SyncSubtree()
         {

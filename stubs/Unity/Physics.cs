@@ -43,11 +43,6 @@ namespace UnityEngine
             return -1;
         }
 
-        public static string LayerToName(int layer)
-        {
-            return layer >= 0 && layer < names.Length ? names[layer] ?? "" : "";
-        }
-
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;

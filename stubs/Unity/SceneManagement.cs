@@ -48,16 +48,6 @@ namespace UnityEngine.SceneManagement
             return handleValue != 0;
         }
 
-        public GameObject[] GetRootGameObjects()
-        {
-            List<GameObject> roots = new List<GameObject>();
-            foreach (GameObject go in StandIn.AllGameObjects())
-            {
-                if (go.transform.parent == null && go.ownScene.handleValue == handleValue && handleValue != 0) roots.Add(go);
-            }
-            return roots.ToArray();
-        }
-
         public bool Equals(Scene other)
         {
             return handleValue == other.handleValue;
