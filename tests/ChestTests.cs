@@ -39,15 +39,6 @@ namespace GarreRel.FatePermanentStorage.Tests
             return "{\"version\":4,\"slotKey\":\"" + slot + "\",\"records\":[" + string.Join(",", records) + "]}";
         }
 
-        /// <summary>What the host printed for one action: from its "> " echo to the next one.</summary>
-        public static string After(string output, string action)
-        {
-            int start = output.IndexOf("> " + action + "\n", StringComparison.Ordinal);
-            Assert.True(start >= 0, "no action '" + action + "' in:\n" + output);
-            int end = output.IndexOf("\n> ", start + 2, StringComparison.Ordinal);
-            return end < 0 ? output.Substring(start) : output.Substring(start, end - start);
-        }
-
         public static void InOrder(string output, params string[] parts)
         {
             int at = 0;
@@ -186,7 +177,7 @@ namespace GarreRel.FatePermanentStorage.Tests
                 "goto 384,0,278.5", "interact", "close", "interact", "status"));
             Assert.Contains("[Stash] opened FATE_StorageStashProxy: Health Potion@2", output);
             foreach (string action in new[] { "stash put Iron Sword 5", "stash move Health Potion 7", "stash take Health Potion", "close" })
-                Assert.Contains("Saved 1 storage chest record(s)", ChestRoom.After(output, action));
+                Assert.Contains("Saved 1 storage chest record(s)", HostRun.After(output, action));
             ChestRoom.InOrder(output, "> goto 384,0,278.5", "! nothing to use in range",
                 "> close", "Storage chest storage_chest_01 closed and saved.", "[Use] P_Stash", "inventory: Health Potion");
             Assert.Contains("\"itemsJson\":[\"{\\\"baseName\\\":\\\"Iron Sword\\\",\\\"slotIndex\\\":25,\\\"stackSize\\\":1}\"]", host.SaveFile());

@@ -8,20 +8,6 @@ namespace GarreRel.FatePermanentStorage.Tests
     {
         private const string Placed = "Storage entrance placed in ";
 
-        /// <summary>What the host printed after the nth typing of the action line, up to the next action.</summary>
-        internal static string After(string output, string line, int nth = 0)
-        {
-            int at = -1;
-            for (int i = 0; i <= nth; i++)
-            {
-                at = output.IndexOf("> " + line + "\n", at + 1, StringComparison.Ordinal);
-                Assert.True(at >= 0, "no action '" + line + "' in:\n" + output);
-            }
-            at += line.Length + 3;
-            int end = output.IndexOf("\n> ", at - 1, StringComparison.Ordinal);
-            return end < 0 ? output.Substring(at) : output.Substring(at, end - at + 1);
-        }
-
         // Job 2: each storage town by its rule (the Grove's known spot is in StartTests), none elsewhere.
         [Fact]
         public void EachStorageTownGetsItsEntranceByTheRulesAndOtherScenesNone()
@@ -33,19 +19,19 @@ namespace GarreRel.FatePermanentStorage.Tests
                 "scene Town_Elysium", "scene Dungeon_Crypt");
             Assert.Contains(Placed + "Prometheus at (50.00, 1.05, 57.25)", output);
             Assert.Contains("house=P_House_01, exit returns to (50.00, 1.05, 55.75)", output);
-            string near = After(output, "key F9");
+            string near = HostRun.After(output, "key F9");
             foreach (string part in new[] { "'FATE_StorageEntrance'", "'FATE_StorageTag'", "'StorageEntranceLight'", "'StorageEntranceBeacon'", "'StorageEntranceDiamond'", "'_MiniMapIcon'" })
                 Assert.Contains(part, near);
-            Assert.Contains(Placed + "DruantiaProvincial at (4.60, 2.05, -2.30)", After(output, "scene Town_Druantia"));
-            Assert.Contains(Placed + "TyphonMidhaul at (29.30, 0.05, -2.30)", After(output, "scene Town_Typhon"));
+            Assert.Contains(Placed + "DruantiaProvincial at (4.60, 2.05, -2.30)", HostRun.After(output, "scene Town_Druantia"));
+            Assert.Contains(Placed + "TyphonMidhaul at (29.30, 0.05, -2.30)", HostRun.After(output, "scene Town_Typhon"));
             Assert.Contains("Using the baked Ekbatan entrance spot (-12.3, -24.0) dropped onto the ground at -12.30, 4.05, -24.00", output);
             Assert.Contains(Placed + "Ekbatan at (-11.30, 4.05, -22.00)", output);
             Assert.Contains(Placed + "RealmOfGood at (401.50, 0.05, 283.00)", output);
-            Assert.Contains(Placed + "TyphonMidhaul at (20.00, 0.05, -5.00)", After(output, "scene Town_Typhon", 1));
+            Assert.Contains(Placed + "TyphonMidhaul at (20.00, 0.05, -5.00)", HostRun.After(output, "scene Town_Typhon", 1));
             Assert.Equal(6, Regex.Matches(output, "Storage entrance labelled 'Storage Room'").Count);
             Assert.Equal(6, Regex.Matches(output, "Storage entrance minimap marker added").Count);
-            Assert.Contains("Permanent storage is not available in this town; current realm is Elysium", After(output, "scene Town_Elysium"));
-            Assert.DoesNotContain(Placed, After(output, "scene Town_Elysium") + After(output, "scene Dungeon_Crypt"));
+            Assert.Contains("Permanent storage is not available in this town; current realm is Elysium", HostRun.After(output, "scene Town_Elysium"));
+            Assert.DoesNotContain(Placed, HostRun.After(output, "scene Town_Elysium") + HostRun.After(output, "scene Dungeon_Crypt"));
         }
 
         // Rules: an unparsable ManualPosition falls back to the automatic spot, where the Offset
@@ -58,7 +44,7 @@ namespace GarreRel.FatePermanentStorage.Tests
             string output = host.Run("Town_Prometheus", "scene Town_Druantia");
             Assert.Contains(Placed + "Prometheus at (53.00, 1.05, 57.25)", output);
             Assert.Contains("exit returns to (53.00, 1.05, 55.75)", output);
-            string druantia = After(output, "scene Town_Druantia");
+            string druantia = HostRun.After(output, "scene Town_Druantia");
             Assert.Contains(Placed + "DruantiaProvincial at (4.00, 2.05, -10.00)", druantia);
             Assert.DoesNotContain("Offset", druantia);
         }
@@ -69,18 +55,18 @@ namespace GarreRel.FatePermanentStorage.Tests
         {
             var host = new HostRun();
             string output = host.Run("Town_Grove", "goto 395.6,0,278.3", "interact", "status", "goto 4003,300,3999.8", "interact", "status");
-            string enter = After(output, "interact");
+            string enter = HostRun.After(output, "interact");
             Assert.Contains("Storage room ready.", enter);
             Assert.Contains("[Use] Storage Room", enter);
             Assert.Contains("[Audio] SFX_Door_Grove_Open", enter);
             Assert.Contains("[Location] Permanent Storage Room", enter);
-            Assert.Contains("position=4003.00,300.00,4001.50", After(output, "status"));
-            string leave = After(output, "interact", 1);
+            Assert.Contains("position=4003.00,300.00,4001.50", HostRun.After(output, "status"));
+            string leave = HostRun.After(output, "interact", 1);
             Assert.Contains("[Use] Leave Storage Room", leave);
             Assert.Contains("Left the storage room and returned to (395.60, 0.05, 278.30)", leave);
             Assert.Contains("[Audio] SFX_Door_Grove_Open", leave);
             Assert.Contains("[Location] The Town of Grove", leave);
-            Assert.Contains("position=395.60,0.05,278.30", After(output, "status", 1));
+            Assert.Contains("position=395.60,0.05,278.30", HostRun.After(output, "status", 1));
         }
 
         // Job 5: a player found inside the room's bounds resumes inside it; a pet there is moved out.
@@ -89,12 +75,12 @@ namespace GarreRel.FatePermanentStorage.Tests
         {
             var host = new HostRun();
             string output = host.Run("Town_Grove", "pet 4010,300,4010", "goto 4010,300.15,4001.5", "frames 60", "status", "goto 4003,300,3999.8", "interact");
-            string resume = After(output, "frames 60");
+            string resume = HostRun.After(output, "frames 60");
             Assert.Contains("Moved pet Pet 1 out of the storage room to (395.60, 0.05, 278.30)", resume);
             Assert.Contains("Player loaded inside the storage room; resuming inside it, exit returns to (395.60, 0.05, 278.30)", resume);
             Assert.Contains("[Location] Permanent Storage Room", resume);
-            Assert.Contains("position=4003.00,300.00,4001.50", After(output, "status"));
-            Assert.Contains("returned to (395.60, 0.05, 278.30)", After(output, "interact"));
+            Assert.Contains("position=4003.00,300.00,4001.50", HostRun.After(output, "status"));
+            Assert.Contains("returned to (395.60, 0.05, 278.30)", HostRun.After(output, "interact"));
         }
 
         // Job 18: the proxy stash neither loads the game's stash nor saves it; a vanilla stash does both.
@@ -106,10 +92,10 @@ namespace GarreRel.FatePermanentStorage.Tests
             string output = host.Run("Town_Grove", "give Iron Sword", "goto 384,0,278.5", "interact", "stash put Iron Sword", "close",
                 "scene Town_Grove", "goto 384,0,278.5", "interact", "close", "goto 395.6,0,278.3", "interact", "goto 4012,300,4010.5", "interact",
                 "frames 2", "status", "save");
-            Assert.Contains("[Stash] game stash saved with 1 item(s)", After(output, "close"));
-            Assert.Contains("[Stash] opened P_Stash: Iron Sword@0", After(output, "interact", 1));
-            Assert.Contains("stash: FATE_StorageStashProxy: empty", After(output, "status"));
-            string save = After(output, "save");
+            Assert.Contains("[Stash] game stash saved with 1 item(s)", HostRun.After(output, "close"));
+            Assert.Contains("[Stash] opened P_Stash: Iron Sword@0", HostRun.After(output, "interact", 1));
+            Assert.Contains("stash: FATE_StorageStashProxy: empty", HostRun.After(output, "status"));
+            string save = HostRun.After(output, "save");
             Assert.Single(Regex.Matches(save, "game stash saved"));
             Assert.Contains("game stash saved with 1 item(s)", save);
         }

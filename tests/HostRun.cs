@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using Xunit;
 
 namespace GarreRel.FatePermanentStorage.Tests
 {
@@ -42,6 +43,20 @@ namespace GarreRel.FatePermanentStorage.Tests
             process.StandardInput.Close();
             if (!process.WaitForExit(120000)) { process.Kill(); throw new TimeoutException(output.Result); }
             return output.Result + error.Result;
+        }
+
+        /// <summary>What the host printed after the nth typing of the action line, up to the next action.</summary>
+        public static string After(string output, string line, int nth = 0)
+        {
+            int at = -1;
+            for (int i = 0; i <= nth; i++)
+            {
+                at = output.IndexOf("> " + line + "\n", at + 1, StringComparison.Ordinal);
+                Assert.True(at >= 0, "no action '" + line + "' in:\n" + output);
+            }
+            at += line.Length + 3;
+            int end = output.IndexOf("\n> ", at - 1, StringComparison.Ordinal);
+            return end < 0 ? output.Substring(at) : output.Substring(at, end - at + 1);
         }
     }
 }

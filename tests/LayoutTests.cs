@@ -20,7 +20,7 @@ namespace GarreRel.FatePermanentStorage.Tests
             Assert.Contains("No room layout file at", output);
             Assert.Contains("Wall ring: 110 piece(s) placed with set \"Stone Crypt - CryptBrick\".", output);
             Assert.Contains("Ceiling surround: 'Ceiling_Crypt' 288 grid tile(s) at wall-top height 303.20.", output);
-            string nearby = MenuTests.After(output, "key F9");
+            string nearby = HostRun.After(output, "key F9");
             Assert.Contains("'Wall_Crypt_", nearby);
             Assert.DoesNotContain("'Wall_Grove_", nearby);
             Assert.False(File.Exists(Path.Combine(host.ConfigFolder, "garrerel.fate.permanentstorage.layout.json")));

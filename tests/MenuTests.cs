@@ -9,20 +9,6 @@ namespace GarreRel.FatePermanentStorage.Tests
     {
         internal const string Entrance = "goto 395.6,0.05,279.8";
 
-        /// <summary>What the host printed after the nth (0-based) "> action" line, up to the next action.</summary>
-        internal static string After(string output, string action, int nth = 0)
-        {
-            int at = -1;
-            for (int i = 0; i <= nth; i++)
-            {
-                at = output.IndexOf("> " + action + "\n", at + 1, StringComparison.Ordinal);
-                Assert.True(at >= 0, "no action '" + action + "' #" + nth);
-            }
-            int start = output.IndexOf('\n', at) + 1;
-            int end = output.IndexOf("\n> ", start - 1, StringComparison.Ordinal);
-            return end < 0 ? output.Substring(start) : output.Substring(start, end + 1 - start);
-        }
-
         private static string[] Lines(string text, string part)
         {
             return text.Split('\n').Where(line => line.Contains(part)).ToArray();
@@ -45,14 +31,14 @@ namespace GarreRel.FatePermanentStorage.Tests
                 "menu Storage room wall set 0", "key F9",
                 "menu Storage room floor set 1", "key F9",
                 "menu Storage room wall set 1");
-            string[] first = Nearby(After(output, "key F9"));
-            string crypt = After(output, "key F9", 1);
+            string[] first = Nearby(HostRun.After(output, "key F9"));
+            string crypt = HostRun.After(output, "key F9", 1);
             Assert.Contains("'Wall_Crypt_", crypt);
             Assert.DoesNotContain("'Wall_Grove_", crypt);
             Assert.Contains("'P_Door_Crypt(Clone)'", crypt);
             Assert.Contains("'Wall_Grove_", string.Join("\n", first));
-            Assert.Equal(first, Nearby(After(output, "key F9", 2)));
-            string floor = After(output, "key F9", 3);
+            Assert.Equal(first, Nearby(HostRun.After(output, "key F9", 2)));
+            string floor = HostRun.After(output, "key F9", 3);
             Assert.Contains("'Floor_Crypt(Clone)'", floor);
             Assert.DoesNotContain("'Floor_Grove(Clone)'", floor);
             Assert.Contains("'Wall_Grove_", floor);
@@ -67,10 +53,10 @@ namespace GarreRel.FatePermanentStorage.Tests
             string output = host.Run("Town_Grove", Entrance, "interact",
                 "config Walls Style 1", "frames 29", "config Floors Style 1", "frames 29", "key F9");
             Assert.Contains("Wall ring: 110 piece(s) placed with set \"Stone Crypt - CryptBrick\"",
-                After(output, "config Walls Style 1") + After(output, "frames 29"));
+                HostRun.After(output, "config Walls Style 1") + HostRun.After(output, "frames 29"));
             Assert.Contains("Storage room floor style set to \"Stone Crypt floor\"",
-                After(output, "config Floors Style 1") + After(output, "frames 29", 1));
-            string nearby = After(output, "key F9");
+                HostRun.After(output, "config Floors Style 1") + HostRun.After(output, "frames 29", 1));
+            string nearby = HostRun.After(output, "key F9");
             Assert.Contains("'Wall_Crypt_", nearby);
             Assert.Contains("'Floor_Crypt(Clone)'", nearby);
             Assert.DoesNotContain("'Wall_Grove_", nearby);
@@ -85,11 +71,11 @@ namespace GarreRel.FatePermanentStorage.Tests
                 "menu Storage Keeper name Bram", "status",
                 "menu Storage Keeper model 1", "key F9",
                 "goto 4006.2,300,4001", "interact");
-            Assert.Contains("nameplates: Bram\n", After(output, "status"));
+            Assert.Contains("nameplates: Bram\n", HostRun.After(output, "status"));
             Assert.Contains("Storage Keeper created at (4006.20, 300.02, 4002.40) using model 1 (Traveling Merchant).",
-                After(output, "menu Storage Keeper model 1"));
-            Assert.Single(Lines(After(output, "key F9"), "'FATE_StorageKeeper'"));
-            Assert.Contains("[Use] Bram\n", After(output, "interact", 1));
+                HostRun.After(output, "menu Storage Keeper model 1"));
+            Assert.Single(Lines(HostRun.After(output, "key F9"), "'FATE_StorageKeeper'"));
+            Assert.Contains("[Use] Bram\n", HostRun.After(output, "interact", 1));
             string config = host.ConfigFile;
             Assert.Contains("Name = Bram\n", config);
             Assert.Contains("Model = 1\n", config);
@@ -105,11 +91,11 @@ namespace GarreRel.FatePermanentStorage.Tests
             string output = host.Run("Town_Grove", Entrance, "interact", "menu",
                 "menu Storage chest name (storage_chest_01) \"\"", "status",
                 "menu Storage chest name (storage_chest_01) \"  Spare armour and weapon  extra\"", "status", "menu");
-            Assert.Contains("[Menu] Storage chest name (storage_chest_01): \"Vault\"", After(output, "menu"));
-            Assert.Contains("nameplates: Storage Keeper, Chest 1", After(output, "status"));
-            Assert.Contains("Saved 1 storage chest record(s)", After(output, "menu Storage chest name (storage_chest_01) \"  Spare armour and weapon  extra\""));
-            Assert.Contains("nameplates: Storage Keeper, Spare armour and weapon\n", After(output, "status", 1));
-            Assert.Contains("[Menu] Storage chest name (storage_chest_01): \"Spare armour and weapon\"", After(output, "menu", 1));
+            Assert.Contains("[Menu] Storage chest name (storage_chest_01): \"Vault\"", HostRun.After(output, "menu"));
+            Assert.Contains("nameplates: Storage Keeper, Chest 1", HostRun.After(output, "status"));
+            Assert.Contains("Saved 1 storage chest record(s)", HostRun.After(output, "menu Storage chest name (storage_chest_01) \"  Spare armour and weapon  extra\""));
+            Assert.Contains("nameplates: Storage Keeper, Spare armour and weapon\n", HostRun.After(output, "status", 1));
+            Assert.Contains("[Menu] Storage chest name (storage_chest_01): \"Spare armour and weapon\"", HostRun.After(output, "menu", 1));
             Assert.Contains("\"customName\":\"Spare armour and weapon\"", host.SaveFile());
         }
     }

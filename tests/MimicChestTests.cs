@@ -33,8 +33,8 @@ namespace GarreRel.FatePermanentStorage.Tests
             ChestRoom.InOrder(output, "> destroy", "Storage manager destroyed.", "Runtime storage manager created during gameplay.",
                 "Storage entrance placed in RealmOfGood");
             // Two tick drivers, one tick a frame: the 300th tick comes after 300 frames, not 150.
-            Assert.DoesNotContain("Plugin tick alive", ChestRoom.After(output, "frames 200"));
-            Assert.Contains("Plugin tick alive. scene=Town_Grove player=True room=False inside=False tick=300.", ChestRoom.After(output, "frames 100"));
+            Assert.DoesNotContain("Plugin tick alive", HostRun.After(output, "frames 200"));
+            Assert.Contains("Plugin tick alive. scene=Town_Grove player=True room=False inside=False tick=300.", HostRun.After(output, "frames 100"));
         }
     }
 }

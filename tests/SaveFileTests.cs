@@ -18,7 +18,7 @@ namespace GarreRel.FatePermanentStorage.Tests
             host.WriteSave(ChestRoom.SlotFile("7", ChestRoom.Chest("storage_chest_01", 12, 12)), "7");
             string output = host.Run("Town_Grove --slot 7", ChestRoom.Then("save"));
             Assert.Contains("Loaded storage room data for save 7 with 1 chest record(s).", output);
-            Assert.Contains("Saved 1 storage chest record(s) to " + Path.Combine(host.SaveFolder, "FatePermanentStorage_7.json"), ChestRoom.After(output, "save"));
+            Assert.Contains("Saved 1 storage chest record(s) to " + Path.Combine(host.SaveFolder, "FatePermanentStorage_7.json"), HostRun.After(output, "save"));
             Assert.Contains("{\"version\":4,\"slotKey\":\"7\",\"records\":[{\"id\":\"storage_chest_01\"", host.SaveFile("7"));
             Assert.False(File.Exists(SavePath(host, "")));
         }
