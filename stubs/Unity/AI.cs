@@ -15,10 +15,7 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position { get; set; }
-        public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public int mask { get; set; }
-        public bool hit { get; set; }
     }
 
     public struct NavMeshBuildSettings
@@ -26,8 +23,6 @@ namespace UnityEngine.AI
         public int agentTypeID { get; set; }
         public float agentRadius { get; set; }
         public float agentHeight { get; set; }
-        public float agentSlope { get; set; }
-        public float agentClimb { get; set; }
     }
 
     public struct NavMeshTriangulation
@@ -112,7 +107,7 @@ namespace UnityEngine.AI
                 Vector3 point = face.ClosestPoint(sourcePosition);
                 float distance = Vector3.Distance(point, sourcePosition);
                 if (distance > maxDistance || (found && distance >= hit.distance)) continue;
-                hit = new NavMeshHit { position = point, normal = Vector3.up, distance = distance, mask = 1, hit = true };
+                hit = new NavMeshHit { position = point, distance = distance };
                 found = true;
             }
             return found;
@@ -120,7 +115,7 @@ namespace UnityEngine.AI
 
         public static NavMeshBuildSettings GetSettingsByID(int agentTypeID)
         {
-            return new NavMeshBuildSettings { agentTypeID = agentTypeID, agentRadius = 0.5f, agentHeight = 2f, agentSlope = MaxSlope, agentClimb = 0.75f };
+            return new NavMeshBuildSettings { agentTypeID = agentTypeID, agentRadius = 0.5f, agentHeight = 2f };
         }
 
         // Two triangles per walkable face.
