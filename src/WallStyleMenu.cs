@@ -96,22 +96,13 @@ namespace GarreRel.FatePermanentStorage
 
         private static void OnWallSet(int value)
         {
-            Apply("wall set", () =>
-            {
-                int index = Mathf.Clamp(value, 0, Mathf.Max(0, RoomBuilder.WallStyleCount - 1));
-                PermanentStoragePlugin.WallStyle.Value = index;
-                RoomBuilder.SetWallStyle(index);
-            });
+            // SetWallStyle clamps the index and returns the set it applied.
+            Apply("wall set", () => PermanentStoragePlugin.WallStyle.Value = RoomBuilder.SetWallStyle(value));
         }
 
         private static void OnFloorSet(int value)
         {
-            Apply("floor set", () =>
-            {
-                int index = Mathf.Clamp(value, 0, Mathf.Max(0, RoomBuilder.FloorStyleCount - 1));
-                PermanentStoragePlugin.FloorStyle.Value = index;
-                RoomBuilder.SetFloorStyle(index);
-            });
+            Apply("floor set", () => PermanentStoragePlugin.FloorStyle.Value = RoomBuilder.SetFloorStyle(value));
         }
 
         /// <summary>The config is written first: with no live Keeper, ApplyKeeperName builds one from the config.</summary>
