@@ -50,14 +50,15 @@ namespace GarreRel.FatePermanentStorage
 
         /// <summary>
         /// Registers the Keeper model slider. Cheap when nothing changed; it registers again when
-        /// the model list has grown (EnsureModels builds it lazily) or the menu was rebuilt.
+        /// the model list has grown (EnsureModels builds it lazily) or the menu was rebuilt. While
+        /// the list is empty the slider stays unregistered, so it cannot write "none" as the model.
         /// </summary>
         public static void EnsureKeeperModelRegistered()
         {
             try
             {
                 object menu = FindMenu();
-                if (menu == null) return;
+                if (menu == null || StorageKeeperOptions.Count == 0) return;
                 Slider(menu, KeeperModelLabel, StorageKeeperOptions.Count - 1,
                     CurrentKeeperModel, () => StorageKeeperOptions.Name(CurrentKeeperModel()), OnKeeperModel);
             }

@@ -67,19 +67,24 @@ namespace GarreRel.FatePermanentStorage.Tests
         public void KeeperNameBoxRenamesTheKeeperAndTheModelSliderRebuildsIt()
         {
             var host = new HostRun();
-            string output = host.Run("Town_Grove", Entrance, "interact",
+            host.WriteConfig("[Storage Keeper]\nModel = 1\nModelName = Traveling Merchant\n");
+            string output = host.Run("Town_Grove", "frames 300", "menu", "menu Storage Keeper model 0", Entrance, "interact", "menu",
                 "menu Storage Keeper name Bram", "status",
-                "menu Storage Keeper model 1", "key F9",
+                "menu Storage Keeper model 0", "key F9",
                 "goto 4006.2,300,4001", "interact");
+            // Before the room is built the model list is empty: no slider, and the saved model stays.
+            Assert.DoesNotContain("Storage Keeper model", HostRun.After(output, "menu"));
+            Assert.Contains("Storage Keeper created at (4006.20, 300.02, 4002.40) using model 1 (Traveling Merchant).", HostRun.After(output, "interact"));
+            Assert.Contains("[Menu] Storage Keeper model: 1 (Traveling Merchant) [0..1]", HostRun.After(output, "menu", 1));
             Assert.Contains("nameplates: Bram\n", HostRun.After(output, "status"));
-            Assert.Contains("Storage Keeper created at (4006.20, 300.02, 4002.40) using model 1 (Traveling Merchant).",
-                HostRun.After(output, "menu Storage Keeper model 1"));
+            Assert.Contains("Storage Keeper created at (4006.20, 300.02, 4002.40) using model 0 (Dreya the Healer).",
+                HostRun.After(output, "menu Storage Keeper model 0", 1));
             Assert.Single(Lines(HostRun.After(output, "key F9"), "'FATE_StorageKeeper'"));
             Assert.Contains("[Use] Bram\n", HostRun.After(output, "interact", 1));
             string config = host.ConfigFile;
             Assert.Contains("Name = Bram\n", config);
-            Assert.Contains("Model = 1\n", config);
-            Assert.Contains("ModelName = Traveling Merchant\n", config);
+            Assert.Contains("Model = 0\n", config);
+            Assert.Contains("ModelName = Dreya the Healer\n", config);
         }
 
         [Fact]
