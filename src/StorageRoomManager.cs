@@ -454,9 +454,9 @@ namespace GarreRel.FatePermanentStorage
                 ShowStatus("You are inside the storage room. Step into the town and press F10 again.");
                 return;
             }
-            // townRealm may still be Invalid if setup never finished, so it is resolved again
-            // before the config entry is chosen.
-            if (!IsSupportedRealm(townRealm)) townRealm = ResolveTownRealm();
+            // townRealm is kept from the last storage town's setup, so the current scene's realm is
+            // resolved before the config entry is chosen.
+            townRealm = ResolveTownRealm();
             ConfigEntry<string> entry = EntranceEntry(townRealm);
             if (entry == null || !IsSupportedRealm(townRealm))
             {

@@ -6,13 +6,13 @@ namespace GarreRel.FatePermanentStorage.Tests
 {
     public class KeyTests
     {
-        // Job 13: F10 pins the entrance at the player; refused inside the room and outside a storage town.
+        // Job 13: F10 pins the entrance at the player; refused inside the room, outside a storage town and in a dungeon after one.
         [Fact]
         public void F10PinsTheEntranceWhereThePlayerStandsOnlyInAStorageTown()
         {
             var host = new HostRun();
             string output = host.Run("Town_Typhon", "goto 25,0,-10", "key F10", "status", "goto 25,0,-11.5", "interact", "key F10",
-                "scene Town_Elysium", "key F10");
+                "scene Town_Elysium", "key F10", "scene Town_Typhon", "scene Dungeon_Crypt", "goto 5,0,5", "key F10");
             string pin = HostRun.After(output, "key F10");
             Assert.Contains("Storage entrance placed in TyphonMidhaul at (25.00, 0.05, -10.00)", pin);
             Assert.Contains("[Tooltip] Storage Entrance: Entrance pinned here in TyphonMidhaul: 25,0,-10", pin);
@@ -20,6 +20,9 @@ namespace GarreRel.FatePermanentStorage.Tests
             Assert.Contains("[Location] Permanent Storage Room", HostRun.After(output, "interact"));
             Assert.Contains("[Tooltip] Storage Entrance: You are inside the storage room. Step into the town and press F10 again.", HostRun.After(output, "key F10", 1));
             Assert.Contains("[Tooltip] Storage Entrance: This scene has no storage entrance setting to pin.", HostRun.After(output, "key F10", 2));
+            string dungeon = HostRun.After(output, "key F10", 3);
+            Assert.Contains("scene 'Dungeon_Crypt' has no storage entrance setting to write; nothing was pinned.", dungeon);
+            Assert.DoesNotContain("Storage entrance placed", dungeon);
             Assert.Matches(@"\[Entrance TyphonMidhaul\][^\[]*ManualPosition = 25,0,-10\n", host.ConfigFile);
         }
 
