@@ -69,16 +69,19 @@ namespace GarreRel.FatePermanentStorage.Tests
             Assert.Contains("position=395.60,0.05,278.30", HostRun.After(output, "status", 1));
         }
 
-        // Job 5: a player found inside the room's bounds resumes inside it; a pet there is moved out.
+        // Job 5: a player whose game save left them inside the room resumes inside it at the next
+        // start; a pet there is moved out.
         [Fact]
-        public void PlayerInsideTheRoomBoundsResumesInsideAndPetsAreMovedOut()
+        public void PlayerSavedInsideTheRoomResumesInsideAtTheNextStartAndPetsAreMovedOut()
         {
             var host = new HostRun();
-            string output = host.Run("Town_Grove", "pet 4010,300,4010", "goto 4010,300.15,4001.5", "frames 60", "status", "goto 4003,300,3999.8", "interact");
-            string resume = HostRun.After(output, "frames 60");
-            Assert.Contains("Moved pet Pet 1 out of the storage room to (395.60, 0.05, 278.30)", resume);
-            Assert.Contains("Player loaded inside the storage room; resuming inside it, exit returns to (395.60, 0.05, 278.30)", resume);
-            Assert.Contains("[Location] Permanent Storage Room", resume);
+            host.Run("Town_Grove", "goto 395.6,0,278.3", "interact", "save");
+            string output = host.Run("Town_Grove", "pet 4010,300,4010", "frames 60", "status", "goto 4003,300,3999.8", "interact");
+            string setup = output.Substring(0, output.IndexOf("> pet", StringComparison.Ordinal));
+            Assert.Contains("Storage room ready.", setup);
+            Assert.Contains("Player loaded inside the storage room; resuming inside it, exit returns to (395.60, 0.05, 278.30)", setup);
+            Assert.Contains("[Location] Permanent Storage Room", setup);
+            Assert.Contains("Moved pet Pet 1 out of the storage room to (395.60, 0.05, 278.30)", HostRun.After(output, "frames 60"));
             Assert.Contains("position=4003.00,300.00,4001.50", HostRun.After(output, "status"));
             Assert.Contains("returned to (395.60, 0.05, 278.30)", HostRun.After(output, "interact"));
         }

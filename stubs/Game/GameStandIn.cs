@@ -24,6 +24,7 @@ namespace Tableflip
         private static readonly List<string> pending = new List<string>();
         private static string lastHint = "";
         private static bool booted;
+        private static bool saveLoaded;
 
         public static void Boot()
         {
@@ -74,12 +75,19 @@ namespace Tableflip
             AudioSource.ClipPlayedAtPoint += (clip, position, volume) => Post("Audio", clip.name, false);
         }
 
-        /// <summary>The player starts each scene at the town's first spawn point (the origin elsewhere).</summary>
+        /// <summary>
+        /// The player starts each scene at the town's first spawn point (the origin elsewhere); the
+        /// first scene loaded starts where the slot's game save left the player, if it was saved there.
+        /// </summary>
         private static void OnSceneLoaded(Scene scene, LoadSceneMode mode)
         {
             Town town = Town.InstanceExists() ? Town.Instance : null;
             bool hasSpawn = town != null && town.possibleSpawnPoints != null && town.possibleSpawnPoints.Length > 0;
-            Player.PlayerChar.TeleportToPosition(hasSpawn ? town.possibleSpawnPoints[0].position : Vector3.zero);
+            Vector3 start = hasSpawn ? town.possibleSpawnPoints[0].position : Vector3.zero;
+            if (!saveLoaded && SaveData.TryLoadPlayer(scene.name, out Vector3 saved))
+                start = saved;
+            saveLoaded = true;
+            Player.PlayerChar.TeleportToPosition(start);
             if (PlayerUI.InstanceExists())
                 PlayerUI.Instance.SetLocationText(town != null ? town.TownName : scene.name, null);
         }
