@@ -66,7 +66,6 @@ namespace Tableflip
     {
         public MonsterData data;
         public bool loadedAsDead;
-        public bool isDead;
 
         public bool IsMimic()
         {
@@ -77,7 +76,6 @@ namespace Tableflip
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Die()
         {
-            isDead = true;
         }
     }
 

@@ -123,7 +123,7 @@ namespace Tableflip
             GameObject model = Box("Mimic_Model", size, centre, false);
             GameObject monster = StandIn.CreatePrefab("Monster_Mimic");
             Model(monster.transform, size, centre, false);
-            MonsterData data = new MonsterData { monsterName = "Mimic", family = Family.Mimic, modelPrefab = model };
+            MonsterData data = new MonsterData { family = Family.Mimic, modelPrefab = model };
             Monster mimic = monster.AddComponent<Monster>();
             mimic.CharacterName = "Mimic";
             mimic.data = data;

@@ -74,11 +74,8 @@ namespace Tableflip
     /// <summary>Fades happen at once: the callbacks run straight away.</summary>
     public class SystemOverlay : SingletonBehaviour<SystemOverlay>
     {
-        internal bool isBlack;
-
         public void FadeToBlack(Action onBlack, float duration)
         {
-            isBlack = true;
             GameStandIn.Post("Overlay", "fade to black", false);
             if (onBlack != null)
                 onBlack();
@@ -86,7 +83,6 @@ namespace Tableflip
 
         public void FadeToClear(Action onDone, bool instant, float duration)
         {
-            isBlack = false;
             GameStandIn.Post("Overlay", "fade to clear", false);
             if (onDone != null)
                 onDone();
@@ -203,11 +199,8 @@ namespace Tableflip
 
     public class AudioManager : SingletonBehaviour<AudioManager>
     {
-        internal AudioData.AudioClipName music;
-
         public void PlayMusic(AudioData.AudioClipName clip, bool fade)
         {
-            music = clip;
             GameStandIn.Post("Audio", clip.ToString(), false);
         }
 

@@ -99,7 +99,6 @@ namespace Tableflip
 
     public class MonsterData
     {
-        public string monsterName;
         public Family family;
         public GameObject modelPrefab;
     }

@@ -16,11 +16,6 @@ namespace UnityEngine
                 return path;
             }
         }
-
-        public static bool isPlaying
-        {
-            get { return true; }
-        }
     }
 
     /// <summary>The frame clock: StandIn.RunFrame advances it by a fixed 1/60 s.</summary>
@@ -40,11 +35,6 @@ namespace UnityEngine
             get { return 1f / 60f; }
         }
 
-        public static float realtimeSinceStartup
-        {
-            get { return unscaledTime; }
-        }
-
         internal static void Advance()
         {
             frameCount++;
@@ -62,11 +52,6 @@ namespace UnityEngine
         }
 
         public static bool GetKeyDown(KeyCode key)
-        {
-            return StandIn.KeyDown(key);
-        }
-
-        public static bool GetKey(KeyCode key)
         {
             return StandIn.KeyDown(key);
         }

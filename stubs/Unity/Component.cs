@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -61,11 +60,6 @@ namespace UnityEngine
             return owner.GetComponent(type);
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            return owner.TryGetComponent(out component);
-        }
-
         public T[] GetComponents<T>()
         {
             return owner.GetComponents<T>();
@@ -117,11 +111,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isActiveAndEnabled
-        {
-            get { return enabledValue && owner != null && owner.activeInHierarchy; }
-        }
-
         internal override bool MessagesEnabled
         {
             get { return enabledValue; }
@@ -149,39 +138,10 @@ namespace UnityEngine
             return coroutine;
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine == null || routine.owner != this) return;
-            routine.Stop();
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            if (coroutines == null) return;
-            foreach (Coroutine c in coroutines.ToArray())
-            {
-                if (c.routine == routine) c.Stop();
-            }
-        }
-
         public void StopAllCoroutines()
         {
             if (coroutines == null) return;
             foreach (Coroutine c in coroutines.ToArray()) c.Stop();
-        }
-
-        /// <summary>Calls the named method (any access, no arguments) after <paramref name="time"/> seconds.</summary>
-        public void Invoke(string methodName, float time)
-        {
-            StartCoroutine(InvokeLater(methodName, time));
-        }
-
-        private IEnumerator InvokeLater(string methodName, float time)
-        {
-            if (time > 0f) yield return new WaitForSeconds(time);
-            else yield return null;
-            MethodInfo method = StandIn.FindMethod(GetType(), methodName);
-            if (method != null) method.Invoke(this, null);
         }
     }
 
@@ -189,31 +149,18 @@ namespace UnityEngine
     {
     }
 
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float seconds;
-
-        public WaitForSeconds(float seconds)
-        {
-            this.seconds = seconds;
-        }
-    }
-
     /// <summary>A running routine: a stack of iterators (nested IEnumerators run inside it) and what it waits for.</summary>
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour owner;
-        internal readonly IEnumerator routine;
         private readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal bool done;
         private int resumeFrame;
-        private float resumeTime;
         private Coroutine waitFor;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             this.owner = owner;
-            this.routine = routine;
             stack.Push(routine);
         }
 
@@ -221,7 +168,7 @@ namespace UnityEngine
         {
             get
             {
-                if (Time.frameCount < resumeFrame || Time.time < resumeTime) return false;
+                if (Time.frameCount < resumeFrame) return false;
                 return waitFor == null || waitFor.done;
             }
         }
@@ -236,7 +183,6 @@ namespace UnityEngine
         internal void Step()
         {
             waitFor = null;
-            resumeTime = 0f;
             while (!done)
             {
                 IEnumerator top = stack.Peek();
@@ -266,8 +212,7 @@ namespace UnityEngine
                     continue;
                 }
                 resumeFrame = Time.frameCount + 1;
-                if (yielded is WaitForSeconds) resumeTime = Time.time + ((WaitForSeconds)yielded).seconds;
-                else if (yielded is Coroutine) waitFor = (Coroutine)yielded;
+                if (yielded is Coroutine) waitFor = (Coroutine)yielded;
                 return;
             }
         }
@@ -319,12 +264,6 @@ namespace UnityEngine
         {
             get { return rotation.eulerAngles; }
             set { rotation = Quaternion.Euler(value); }
-        }
-
-        public Vector3 localEulerAngles
-        {
-            get { return localRotationValue.eulerAngles; }
-            set { localRotationValue = Quaternion.Euler(value); }
         }
 
         /// <summary>Scales multiplied up the chain (rotation shear ignored).</summary>
@@ -434,22 +373,6 @@ namespace UnityEngine
             Vector3 inParent = parentTransform == null ? point : parentTransform.InverseTransformPoint(point);
             Vector3 unrotated = Quaternion.Inverse(localRotationValue) * (inParent - localPositionValue);
             return new Vector3(Divide(unrotated.x, localScaleValue.x), Divide(unrotated.y, localScaleValue.y), Divide(unrotated.z, localScaleValue.z));
-        }
-
-        public void LookAt(Transform target)
-        {
-            LookAt(target.position, Vector3.up);
-        }
-
-        public void LookAt(Vector3 worldPosition)
-        {
-            LookAt(worldPosition, Vector3.up);
-        }
-
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            Vector3 direction = worldPosition - position;
-            if (direction.sqrMagnitude > 1e-10f) rotation = Quaternion.LookRotation(direction, worldUp);
         }
 
         /// <summary>A direct child by name, inactive ones too; "a/b" walks down.</summary>

@@ -114,10 +114,8 @@ namespace UnityEngine
             }
             foreach (RequireComponent require in type.GetCustomAttributes(typeof(RequireComponent), true))
             {
-                foreach (Type required in new[] { require.m_Type0, require.m_Type1, require.m_Type2 })
-                {
-                    if (required != null && GetComponent(required) == null) AddComponent(required);
-                }
+                Type required = require.m_Type0;
+                if (required != null && GetComponent(required) == null) AddComponent(required);
             }
             ConstructorInfo ctor = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
             if (type.IsAbstract || ctor == null) throw new ArgumentException("Cannot add component of type " + type.FullName);
@@ -154,12 +152,6 @@ namespace UnityEngine
                 if (type.IsInstanceOfType(c)) return c;
             }
             return null;
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
         }
 
         public T[] GetComponents<T>()

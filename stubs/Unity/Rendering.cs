@@ -41,12 +41,6 @@ namespace UnityEngine
         Trilinear = 2
     }
 
-    public enum TextureWrapMode
-    {
-        Repeat = 0,
-        Clamp = 1
-    }
-
     public enum LightType
     {
         Spot = 0,
@@ -248,7 +242,6 @@ namespace UnityEngine
         }
 
         public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
-        public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
 
         // The usual colour, texture and emission properties, plus any property that was set.
         public bool HasProperty(string name)
@@ -260,8 +253,6 @@ namespace UnityEngine
         public Color GetColor(string name) { return properties.TryGetValue(name, out object v) && v is Color c ? c : Color.white; }
         public void SetFloat(string name, float value) { properties[name] = value; }
         public void SetInt(string name, int value) { properties[name] = (float)value; }
-        public void SetTexture(string name, Texture value) { properties[name] = value; }
-        public Texture GetTexture(string name) { return properties.TryGetValue(name, out object v) ? v as Texture : null; }
         public void EnableKeyword(string keyword) { keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { keywords.Remove(keyword); }
     }
@@ -271,17 +262,12 @@ namespace UnityEngine
         public virtual int width { get; set; }
         public virtual int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
     }
 
     // Pixels are kept row by row from the bottom row up, as Unity addresses them.
     public class Texture2D : Texture
     {
         private Color[] pixels;
-
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true)
-        {
-        }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
@@ -290,7 +276,6 @@ namespace UnityEngine
         }
 
         public TextureFormat format { get; private set; }
-        public bool isReadable { get; private set; } = true;
 
         internal void Resize(int newWidth, int newHeight)
         {
@@ -312,7 +297,6 @@ namespace UnityEngine
 
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false)
         {
-            if (makeNoLongerReadable) isReadable = false;
         }
     }
 
@@ -403,19 +387,10 @@ namespace UnityEngine
 
     public class AudioClip : Object
     {
-        public float length { get; private set; }
-        public int samples { get; private set; }
-        public int channels { get; private set; }
-        public int frequency { get; private set; }
-
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
             AudioClip clip = new AudioClip();
             clip.name = name;
-            clip.samples = lengthSamples;
-            clip.channels = channels;
-            clip.frequency = frequency;
-            clip.length = frequency > 0 ? (float)lengthSamples / frequency : 0f;
             return clip;
         }
     }
@@ -444,11 +419,6 @@ namespace UnityEngine
             font.fontSize = size;
             font.material = new Material(Shader.Find("GUI/Text Shader"));
             return font;
-        }
-
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size)
-        {
-            return CreateDynamicFontFromOSFont(new string[] { fontname }, size);
         }
     }
 

@@ -14,13 +14,11 @@ namespace UnityEngine.SceneManagement
     {
         internal readonly int handleValue;
         private readonly string nameValue;
-        private readonly int buildIndexValue;
 
-        internal Scene(int handle, string name, int buildIndex)
+        internal Scene(int handle, string name)
         {
             handleValue = handle;
             nameValue = name;
-            buildIndexValue = buildIndex;
         }
 
         public int handle
@@ -31,16 +29,6 @@ namespace UnityEngine.SceneManagement
         public string name
         {
             get { return nameValue; }
-        }
-
-        public int buildIndex
-        {
-            get { return handleValue == 0 ? -1 : buildIndexValue; }
-        }
-
-        public bool isLoaded
-        {
-            get { return handleValue != 0 && (handleValue == SceneManager.GetActiveScene().handleValue || handleValue == SceneManager.DontDestroyOnLoadScene.handleValue); }
         }
 
         public bool IsValid()
@@ -76,8 +64,8 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
-        internal static readonly Scene DontDestroyOnLoadScene = new Scene(-1, "DontDestroyOnLoad", -1);
-        private static Scene activeScene = new Scene(1, "Boot", 0);
+        internal static readonly Scene DontDestroyOnLoadScene = new Scene(-1, "DontDestroyOnLoad");
+        private static Scene activeScene = new Scene(1, "Boot");
         private static int lastHandle = 1;
 
         /// <summary>Raised after each LoadScene, once the scene is built.</summary>
@@ -91,15 +79,14 @@ namespace UnityEngine.SceneManagement
         /// <summary>At once: destroys every scene object that is not DontDestroyOnLoad, makes the scene active, builds it, raises sceneLoaded.</summary>
         public static void LoadScene(string sceneName)
         {
-            int buildIndex;
             Action build;
-            if (!StandIn.TryGetScene(sceneName, out build, out buildIndex))
+            if (!StandIn.TryGetScene(sceneName, out build))
             {
                 Debug.LogError("Scene '" + sceneName + "' couldn't be loaded because it has not been registered (StandIn.RegisterScene).");
                 return;
             }
             StandIn.UnloadScene(activeScene);
-            activeScene = new Scene(++lastHandle, sceneName, buildIndex);
+            activeScene = new Scene(++lastHandle, sceneName);
             if (build != null) build();
             if (sceneLoaded == null) return;
             foreach (Action<Scene, LoadSceneMode> handler in sceneLoaded.GetInvocationList())

@@ -16,7 +16,6 @@ namespace UnityEngine
         private static readonly List<Coroutine> coroutines = new List<Coroutine>();
         private static readonly List<KeyValuePair<Object, float>> destroyQueue = new List<KeyValuePair<Object, float>>();
         private static readonly Dictionary<string, Action> scenes = new Dictionary<string, Action>();
-        private static readonly List<string> sceneOrder = new List<string>();
         private static readonly Dictionary<Type, Dictionary<string, MethodInfo>> methods = new Dictionary<Type, Dictionary<string, MethodInfo>>();
         private static readonly string[] FrameMessages = { "Start", "Update", "LateUpdate" };
 
@@ -35,7 +34,7 @@ namespace UnityEngine
 
         // ---- Host API ----
 
-        /// <summary>Input.GetKeyDown(key) (and GetKey) is true during the next RunFrame only.</summary>
+        /// <summary>Input.GetKeyDown(key) is true during the next RunFrame only.</summary>
         public static void PressKey(KeyCode key)
         {
             pendingKeys.Add(key);
@@ -99,7 +98,6 @@ namespace UnityEngine
         /// <summary>A scene for SceneManager.LoadScene(name); build creates its objects (new GameObject lands in it).</summary>
         public static void RegisterScene(string name, Action build)
         {
-            if (!scenes.ContainsKey(name)) sceneOrder.Add(name);
             scenes[name] = build;
         }
 
@@ -216,9 +214,8 @@ namespace UnityEngine
             }
         }
 
-        internal static bool TryGetScene(string name, out Action build, out int buildIndex)
+        internal static bool TryGetScene(string name, out Action build)
         {
-            buildIndex = name == null ? -1 : sceneOrder.IndexOf(name) + 1;
             build = null;
             return name != null && scenes.TryGetValue(name, out build);
         }
