@@ -64,7 +64,8 @@ namespace GarreRel.FatePermanentStorage.Tests
         [Fact]
         public void KeeperExplainsWithoutAMimicChestAndOffersPlacingWithOne()
         {
-            string output = new HostRun().Run("Town_Grove", ChestRoom.Then(ChestRoom.ToKeeper, "interact", "answer yes", "give Mimic Chest", "interact"));
+            using var host = new HostRun();
+            string output = host.Run("Town_Grove", ChestRoom.Then(ChestRoom.ToKeeper, "interact", "answer yes", "give Mimic Chest", "interact"));
             ChestRoom.InOrder(output,
                 "[Prompt] STORAGE KEEPER / Bring me the body of a Mimic. They sometimes leave one behind when they fall.", "[OK]",
                 "> give Mimic Chest", "[Prompt] STORAGE KEEPER / That Mimic body will make a fine chest. Place it wherever you like", "[Place chest/Not now]");
@@ -73,7 +74,7 @@ namespace GarreRel.FatePermanentStorage.Tests
         [Fact]
         public void KeeperOffersRepositionWithChestsPlacedAndSaysAFullRoomIsFull()
         {
-            var host = new HostRun();
+            using var host = new HostRun();
             host.WriteSave(Full());
             string output = host.Run("Town_Grove", ChestRoom.Then(ChestRoom.ToKeeper, "interact", "answer no", "give Mimic Chest", "interact"));
             ChestRoom.InOrder(output, "Placed 24 player-placed storage chest(s)",
@@ -84,7 +85,7 @@ namespace GarreRel.FatePermanentStorage.Tests
         [Fact]
         public void LeftClickOnAClearSpotPlacesTheChestAndOnlyThenUsesTheMimicChest()
         {
-            var host = new HostRun();
+            using var host = new HostRun();
             string output = host.Run("Town_Grove", ChestRoom.Then("give Mimic Chest", ChestRoom.ToKeeper, "interact", "answer yes", "aim 4012,4012", "click left", "status"));
             ChestRoom.InOrder(output, "Chest placement started", "[Hint] Move to a clear spot",
                 "> aim 4012,4012", "[Hint] Left Click Place", "> click left",
@@ -96,7 +97,7 @@ namespace GarreRel.FatePermanentStorage.Tests
         [Fact]
         public void SpotsTooCloseToTheKeeperOrAChestOnlyHintAndRightClickOrEscCancels()
         {
-            var host = new HostRun();
+            using var host = new HostRun();
             host.WriteSave(ChestRoom.File(ChestRoom.Chest("storage_chest_01", 12, 12)));
             // The Keeper stands at room-local (6.2, 2.4) and needs 2.4 of room; a chest needs 2.
             string output = host.Run("Town_Grove", ChestRoom.Then("give Mimic Chest", ChestRoom.ToKeeper, "interact", "answer yes",
@@ -115,7 +116,7 @@ namespace GarreRel.FatePermanentStorage.Tests
         [Fact]
         public void InRepositionModeUsingAChestPicksItUpAndAClickPlacesAndSavesIt()
         {
-            var host = new HostRun();
+            using var host = new HostRun();
             host.WriteSave(ChestRoom.File(ChestRoom.Chest("storage_chest_01", 12, 12), ChestRoom.Chest("storage_chest_02", 18, 12)));
             string output = host.Run("Town_Grove", ChestRoom.Then("give Mimic Chest", ChestRoom.ToKeeper, "interact", "answer no",
                 ChestRoom.ToChest, "interact", "aim 4012,4016", "click left", "key Escape"));
@@ -128,7 +129,7 @@ namespace GarreRel.FatePermanentStorage.Tests
         [Fact]
         public void EscWhileMovingPutsTheChestBackAndEscAgainEndsTheMode()
         {
-            var host = new HostRun();
+            using var host = new HostRun();
             host.WriteSave(ChestRoom.File(ChestRoom.Chest("storage_chest_01", 12, 12), ChestRoom.Chest("storage_chest_02", 18, 12)));
             string output = host.Run("Town_Grove", ChestRoom.Then(ChestRoom.ToKeeper, "interact", "answer yes",
                 ChestRoom.ToChest, "interact", "aim 4017,4013", "click left", "key Escape", "key Escape", "interact"));
@@ -143,7 +144,7 @@ namespace GarreRel.FatePermanentStorage.Tests
         [Fact]
         public void ALockedChestUnlocksForOneMimicChest()
         {
-            var host = new HostRun();
+            using var host = new HostRun();
             host.WriteSave(ChestRoom.File(ChestRoom.Chest("storage_chest_01", 12, 12, false)));
             string output = host.Run("Town_Grove", ChestRoom.Then("give Mimic Chest", ChestRoom.ToChest, "interact", "answer yes", "status"));
             ChestRoom.InOrder(output, "[Use] Chest 1 (Locked)", "[Prompt] STORAGE CHEST - LOCKED / Yes: use 1 Mimic Chest to unlock this position.",
@@ -154,7 +155,7 @@ namespace GarreRel.FatePermanentStorage.Tests
         [Fact]
         public void GoldUnlockCostsTheConfiguredGoldAndRefusesLess()
         {
-            var host = new HostRun();
+            using var host = new HostRun();
             host.WriteSave(ChestRoom.File(ChestRoom.Chest("storage_chest_01", 12, 12, false)));
             string output = host.Run("Town_Grove", ChestRoom.Then("config Storage GoldUnlockCost 250", "gold 249", ChestRoom.ToChest,
                 "interact", "answer yes", "answer yes",
@@ -169,7 +170,7 @@ namespace GarreRel.FatePermanentStorage.Tests
         [Fact]
         public void AnOpenChestShowsItsItemsSavesEachChangeAndClosingBringsBackTheOtherStashes()
         {
-            var host = new HostRun();
+            using var host = new HostRun();
             host.WriteSave(ChestRoom.File(ChestRoom.Chest("storage_chest_01", 12, 12, true, ChestRoom.Item("Health Potion", 22))));
             // The town's stash stands at (384, 0, 280).
             string output = host.Run("Town_Grove", ChestRoom.Then(ChestRoom.ToChest, "interact", "give Iron Sword",
@@ -186,7 +187,7 @@ namespace GarreRel.FatePermanentStorage.Tests
         [Fact]
         public void AnItemWhoseDefinitionIsMissingStaysInTheSave()
         {
-            var host = new HostRun();
+            using var host = new HostRun();
             host.WriteSave(ChestRoom.File(ChestRoom.Chest("storage_chest_01", 12, 12, true, ChestRoom.Item("Lost Relic", 20), ChestRoom.Item("Health Potion", 21))));
             string output = host.Run("Town_Grove", ChestRoom.Then(ChestRoom.ToChest, "interact", "stash take Health Potion", "close"));
             ChestRoom.InOrder(output, "Stored item definition missing: Lost Relic; keeping it in the save.",

@@ -12,7 +12,7 @@ namespace GarreRel.FatePermanentStorage.Tests
         [Fact]
         public void EachStorageTownGetsItsEntranceByTheRulesAndOtherScenesNone()
         {
-            var host = new HostRun();
+            using var host = new HostRun();
             host.WriteConfig("[Entrance]\nManualPosition = 401.5,1,283\n\n[Entrance Ekbatan]\nOffset = 1,0,2\n");
             string output = host.Run("Town_Prometheus", "goto 50,1,55", "key F9", "scene Town_Druantia", "scene Town_Typhon",
                 "scene Town_Ekbatan", "scene Town_Grove", "config Entrance_TyphonMidhaul ManualPosition 20,-5", "scene Town_Typhon",
@@ -39,7 +39,7 @@ namespace GarreRel.FatePermanentStorage.Tests
         [Fact]
         public void UnparsableManualPositionFallsBackToTheOffsetSpotAndManualWinsOverOffset()
         {
-            var host = new HostRun();
+            using var host = new HostRun();
             host.WriteConfig("[Entrance Prometheus]\nManualPosition = 12;5\nOffset = 3,0,0\n\n[Entrance DruantiaProvincial]\nManualPosition = 4,-10\nOffset = 5,0,5\n");
             string output = host.Run("Town_Prometheus", "scene Town_Druantia");
             Assert.Contains(Placed + "Prometheus at (53.00, 1.05, 57.25)", output);
@@ -49,12 +49,12 @@ namespace GarreRel.FatePermanentStorage.Tests
             Assert.DoesNotContain("Offset", druantia);
         }
 
-        // Jobs 3 and 4: in through the entrance, out through the exit door.
+        // Jobs 3 and 4: in through the entrance, out through the exit door (in Typhon, whose name is read from the town).
         [Fact]
         public void EntranceLeadsIntoTheRoomAndTheExitDoorBackToTown()
         {
-            var host = new HostRun();
-            string output = host.Run("Town_Grove", "goto 395.6,0,278.3", "interact", "status", "goto 4003,300,3999.8", "interact", "status");
+            using var host = new HostRun();
+            string output = host.Run("Town_Typhon", "goto 29.3,0.05,-3.8", "interact", "status", "goto 4003,300,3999.8", "interact", "status");
             string enter = HostRun.After(output, "interact");
             Assert.Contains("Storage room ready.", enter);
             Assert.Contains("[Use] Storage Room", enter);
@@ -63,10 +63,10 @@ namespace GarreRel.FatePermanentStorage.Tests
             Assert.Contains("position=4003.00,300.00,4001.50", HostRun.After(output, "status"));
             string leave = HostRun.After(output, "interact", 1);
             Assert.Contains("[Use] Leave Storage Room", leave);
-            Assert.Contains("Left the storage room and returned to (395.60, 0.05, 278.30)", leave);
+            Assert.Contains("Left the storage room and returned to (29.30, 0.05, -3.80)", leave);
             Assert.Contains("[Audio] SFX_Door_Grove_Open", leave);
-            Assert.Contains("[Location] The Town of Grove", leave);
-            Assert.Contains("position=395.60,0.05,278.30", HostRun.After(output, "status", 1));
+            Assert.Contains("[Location] Typhon Midhaul", leave);
+            Assert.Contains("position=29.30,0.05,-3.80", HostRun.After(output, "status", 1));
         }
 
         // Job 5: a player whose game save left them inside the room resumes inside it at the next
@@ -74,7 +74,7 @@ namespace GarreRel.FatePermanentStorage.Tests
         [Fact]
         public void PlayerSavedInsideTheRoomResumesInsideAtTheNextStartAndPetsAreMovedOut()
         {
-            var host = new HostRun();
+            using var host = new HostRun();
             host.Run("Town_Grove", "goto 395.6,0,278.3", "interact", "save");
             string output = host.Run("Town_Grove", "pet 4010,300,4010", "frames 60", "status", "goto 4003,300,3999.8", "interact");
             string setup = output.Substring(0, output.IndexOf("> pet", StringComparison.Ordinal));
@@ -90,7 +90,7 @@ namespace GarreRel.FatePermanentStorage.Tests
         [Fact]
         public void StashPrefixesSkipTheGamesSaveAndInitOnTheProxyOnly()
         {
-            var host = new HostRun();
+            using var host = new HostRun();
             host.WriteSave("{\"version\":4,\"slotKey\":\"1\",\"records\":[{\"id\":\"storage_chest_01\",\"unlocked\":true,\"unlockMethod\":\"mimic-placed\",\"customName\":\"\",\"itemsJson\":[],\"placed\":true,\"localX\":12,\"localY\":0.02,\"localZ\":12,\"rotationY\":0}]}");
             string output = host.Run("Town_Grove", "give Iron Sword", "goto 384,0,278.5", "interact", "stash put Iron Sword", "close",
                 "scene Town_Grove", "goto 384,0,278.5", "interact", "close", "goto 395.6,0,278.3", "interact", "goto 4012,300,4010.5", "interact",

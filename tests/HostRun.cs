@@ -5,8 +5,11 @@ using Xunit;
 
 namespace GarreRel.FatePermanentStorage.Tests
 {
-    /// <summary>Runs the host example as its own process, the plugin loaded as BepInEx would, and feeds it player actions.</summary>
-    public sealed class HostRun
+    /// <summary>
+    /// Runs the host example as its own process, the plugin loaded as BepInEx would, and feeds it
+    /// player actions; Dispose deletes the run's folder.
+    /// </summary>
+    public sealed class HostRun : IDisposable
     {
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "fps-" + Guid.NewGuid().ToString("N"));
         public string ConfigFolder => Path.Combine(Folder, "config");
@@ -19,6 +22,8 @@ namespace GarreRel.FatePermanentStorage.Tests
             Directory.CreateDirectory(ConfigFolder);
             Directory.CreateDirectory(SaveFolder);
         }
+
+        public void Dispose() => Directory.Delete(Folder, true);
 
         public void WriteConfig(string text) => File.WriteAllText(Path.Combine(ConfigFolder, "garrerel.fate.permanentstorage.cfg"), text);
 

@@ -10,7 +10,7 @@ namespace GarreRel.FatePermanentStorage.Tests
         [Fact]
         public void F10PinsTheEntranceWhereThePlayerStandsOnlyInAStorageTown()
         {
-            var host = new HostRun();
+            using var host = new HostRun();
             string output = host.Run("Town_Typhon", "goto 25,0,-10", "key F10", "status", "goto 25,0,-11.5", "interact", "key F10",
                 "scene Town_Elysium", "key F10", "scene Town_Typhon", "scene Dungeon_Crypt", "goto 5,0,5", "key F10");
             string pin = HostRun.After(output, "key F10");
@@ -30,7 +30,8 @@ namespace GarreRel.FatePermanentStorage.Tests
         [Fact]
         public void F9LogsTheNearest40ObjectsWithin20Metres()
         {
-            string output = HostRun.After(new HostRun().Run("Town_Grove", "goto 395.6,0,278.3", "interact", "key F9"), "key F9");
+            using var host = new HostRun();
+            string output = HostRun.After(host.Run("Town_Grove", "goto 395.6,0,278.3", "interact", "key F9"), "key F9");
             int found = int.Parse(Regex.Match(output, @"Nearby objects \(F9\) within 20 m of \(4003.00, 300.00, 4001.50\).* (\d+) found:").Groups[1].Value);
             Assert.True(found > 40, output);
             MatchCollection lines = Regex.Matches(output, @"Nearby \(F9\) ([\d.]+) m: '");
@@ -49,7 +50,7 @@ namespace GarreRel.FatePermanentStorage.Tests
         [Fact]
         public void RotateKeyTurnsThePreviewAndTheAnsweringClickPlacesNothing()
         {
-            var host = new HostRun();
+            using var host = new HostRun();
             string output = host.Run("Town_Grove", "give Mimic Chest", "goto 395.6,0,278.3", "interact", "goto 4005,300,4002", "interact",
                 "aim 4012,4012", "answer yes", "key R", "rebind T", "key R", "key T", "key T", "click left");
             string answer = HostRun.After(output, "answer yes");

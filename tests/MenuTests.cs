@@ -25,7 +25,7 @@ namespace GarreRel.FatePermanentStorage.Tests
         [Fact]
         public void WallAndFloorSlidersRestyleTheLiveRoomAndGoBackAsBefore()
         {
-            var host = new HostRun();
+            using var host = new HostRun();
             string output = host.Run("Town_Grove", Entrance, "interact", "key F9",
                 "menu Storage room wall set 1", "key F9",
                 "menu Storage room wall set 0", "key F9",
@@ -49,7 +49,7 @@ namespace GarreRel.FatePermanentStorage.Tests
         [Fact]
         public void StyleChangedInTheConfigWhileRunningRestylesTheRoomWithin30Ticks()
         {
-            var host = new HostRun();
+            using var host = new HostRun();
             string output = host.Run("Town_Grove", Entrance, "interact",
                 "config Walls Style 1", "frames 29", "config Floors Style 1", "frames 29", "key F9");
             Assert.Contains("Wall ring: 110 piece(s) placed with set \"Stone Crypt - CryptBrick\"",
@@ -66,7 +66,7 @@ namespace GarreRel.FatePermanentStorage.Tests
         [Fact]
         public void KeeperNameBoxRenamesTheKeeperAndTheModelSliderRebuildsIt()
         {
-            var host = new HostRun();
+            using var host = new HostRun();
             host.WriteConfig("[Storage Keeper]\nModel = 1\nModelName = Traveling Merchant\n");
             string output = host.Run("Town_Grove", "frames 300", "menu", "menu Storage Keeper model 0", Entrance, "interact", "menu",
                 "menu Storage Keeper name Bram", "status",
@@ -90,7 +90,7 @@ namespace GarreRel.FatePermanentStorage.Tests
         [Fact]
         public void ChestNameBoxRenamesTheChestTrimmedAndCutAndAnEmptyNameGivesTheDefault()
         {
-            var host = new HostRun();
+            using var host = new HostRun();
             host.WriteSave("{\"version\":3,\"slotKey\":\"1\",\"records\":[{\"id\":\"storage_chest_01\",\"unlocked\":true,\"customName\":\"Vault\","
                 + "\"itemsJson\":[],\"placed\":true,\"localX\":8,\"localY\":0,\"localZ\":6,\"rotationY\":0}]}");
             string output = host.Run("Town_Grove", Entrance, "interact", "menu",

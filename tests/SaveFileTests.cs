@@ -14,7 +14,7 @@ namespace GarreRel.FatePermanentStorage.Tests
         [Fact]
         public void TheSaveSlotsFileIsWrittenOnTheGamesPreSave()
         {
-            var host = new HostRun();
+            using var host = new HostRun();
             host.WriteSave(ChestRoom.SlotFile("7", ChestRoom.Chest("storage_chest_01", 12, 12)), "7");
             string output = host.Run("Town_Grove --slot 7", ChestRoom.Then("save"));
             Assert.Contains("Loaded storage room data for save 7 with 1 chest record(s).", output);
@@ -26,7 +26,7 @@ namespace GarreRel.FatePermanentStorage.Tests
         [Fact]
         public void EverySaveKeepsFourOlderGenerations()
         {
-            var host = new HostRun();
+            using var host = new HostRun();
             host.WriteSave(ChestRoom.File(ChestRoom.Chest("storage_chest_01", 12, 12)));
             host.Run("Town_Grove", ChestRoom.Then(ChestRoom.ToChest, "interact", "give Health Potion 4",
                 "stash put Health Potion", "stash put Health Potion", "stash put Health Potion", "stash put Health Potion"));
@@ -42,7 +42,7 @@ namespace GarreRel.FatePermanentStorage.Tests
         [Fact]
         public void LoadingRecoversTheRichestReadableGenerationOfTheSlot()
         {
-            var host = new HostRun();
+            using var host = new HostRun();
             string one = ChestRoom.Chest("storage_chest_01", 10, 12), two = ChestRoom.Chest("storage_chest_02", 14, 12);
             host.WriteSave("{not json");
             File.WriteAllText(SavePath(host, ".bak"), ChestRoom.File(one));
@@ -57,7 +57,7 @@ namespace GarreRel.FatePermanentStorage.Tests
         [Fact]
         public void AnEmptySaveNeverReplacesSavedChests()
         {
-            var host = new HostRun();
+            using var host = new HostRun();
             // Unplaced legacy chests holding nothing are dropped, which leaves nothing to save.
             host.WriteSave("{\"version\":1,\"slotKey\":\"1\",\"chests\":[{\"id\":\"storage_chest_01\",\"items\":[]},{\"id\":\"storage_chest_02\",\"items\":[]}]}");
             string output = host.Run("Town_Grove", ChestRoom.Then());
@@ -70,7 +70,7 @@ namespace GarreRel.FatePermanentStorage.Tests
         [Fact]
         public void AnOlderJsonUtilityFileIsReadItsLegacyChestsMigratedAndRotationsNormalisedOnce()
         {
-            var host = new HostRun();
+            using var host = new HostRun();
             host.WriteSave("{\"version\":1,\"slotKey\":\"1\",\"chests\":["
                 + "{\"id\":\"storage_chest_01\",\"items\":[{\"baseName\":\"Health Potion\",\"slotIndex\":20,\"stackSize\":2}],\"placed\":false},"
                 + "{\"id\":\"storage_chest_02\",\"items\":[],\"placed\":false},"
@@ -94,7 +94,7 @@ namespace GarreRel.FatePermanentStorage.Tests
         [Fact]
         public void WithoutASaveSlotNothingIsWrittenAndPlacingKeepsTheMimicChest()
         {
-            var host = new HostRun();
+            using var host = new HostRun();
             string output = host.Run("Town_Grove --slot none", ChestRoom.Then("give Mimic Chest", ChestRoom.ToKeeper, "interact", "answer yes",
                 "aim 4012,4012", "click left", "save", "status"));
             ChestRoom.InOrder(output, "> click left", "Skipping chest save because no unique character save slot is active.",
@@ -105,7 +105,7 @@ namespace GarreRel.FatePermanentStorage.Tests
         [Fact]
         public void ARecordWithABlankIdBeforeStorageChest01KeepsBothChestsWithTheirItems()
         {
-            var host = new HostRun();
+            using var host = new HostRun();
             host.WriteSave(ChestRoom.File(
                 ChestRoom.Chest("", 8, 12, true, ChestRoom.Item("Iron Sword", 20)),
                 ChestRoom.Chest("storage_chest_01", 16, 12, true, ChestRoom.Item("Health Potion", 20))));

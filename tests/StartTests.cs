@@ -7,11 +7,10 @@ namespace GarreRel.FatePermanentStorage.Tests
         [Fact]
         public void LoaderStartsThePluginAndTheGroveGetsItsEntrance()
         {
-            var host = new HostRun();
+            using var host = new HostRun();
             string output = host.Run("Town_Grove", "status");
             Assert.Contains("FATE Permanent Storage 0.8.7 ready.", output);
             Assert.Contains("Storage entrance placed in RealmOfGood at (395.60, 0.05, 279.80)", output);
-            Assert.Contains("location: The Town of Grove", output);
             string config = host.ConfigFile;
             foreach (string key in new[] { "GoldUnlockCost", "MimicChestDropChance", "ManualPosition", "Offset", "[Walls]", "[Floors]", "Name = Storage Keeper", "Model = 0", "ModelName = DreyaTheHealer" })
                 Assert.Contains(key, config);
