@@ -53,9 +53,10 @@ namespace Tableflip
         internal static bool TryLoadPlayer(string scene, out Vector3 position)
         {
             position = Vector3.zero;
-            if (CurrentSaveSlot == null || !File.Exists(PlayerFile()))
+            string file = CurrentSaveSlot != null ? PlayerFile() : null;
+            if (file == null || !File.Exists(file))
                 return false;
-            string[] lines = File.ReadAllLines(PlayerFile());
+            string[] lines = File.ReadAllLines(file);
             if (lines.Length < 3 || lines[1] != scene)
                 return false;
             string[] parts = lines[2].Split(',');
