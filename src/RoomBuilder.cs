@@ -92,7 +92,9 @@ namespace GarreRel.FatePermanentStorage
         private static void RebuildWalls()
         {
             if (wallsRoot == null) return;
-            for (int i = wallsRoot.transform.childCount - 1; i >= 0; i--) UnityEngine.Object.Destroy(wallsRoot.transform.GetChild(i).gameObject);
+            // Old pieces are switched off first: Destroy waits for the frame's end, and the new
+            // set's alignment and wall top measure active pieces only.
+            for (int i = wallsRoot.transform.childCount - 1; i >= 0; i--) { GameObject old = wallsRoot.transform.GetChild(i).gameObject; old.SetActive(false); UnityEngine.Object.Destroy(old); }
             FillWalls();
             BuildCeilingSurround(); // ceiling strip matched to the new wall height/floor offset
             FillDoorway(); // door prop for the newly selected theme

@@ -87,7 +87,7 @@ namespace GarreRel.FatePermanentStorage
             bool hasBounds = false;
             foreach (Renderer renderer in target.GetComponentsInChildren<Renderer>(true))
             {
-                if (renderer == null || !renderer.gameObject.activeInHierarchy) continue;
+                if (renderer == null || !renderer.gameObject.activeSelf) continue;
                 if (renderer is TrailRenderer || renderer is LineRenderer ||
                     renderer.GetType().Name == "ParticleSystemRenderer") continue;
                 if (!hasBounds) { bounds = renderer.bounds; hasBounds = true; }
@@ -290,9 +290,9 @@ namespace GarreRel.FatePermanentStorage
             BoxCollider box = go.AddComponent<BoxCollider>();
             bool hasBounds = false;
             Bounds bounds = new Bounds();
-            foreach (Renderer renderer in go.GetComponentsInChildren<Renderer>())
+            foreach (Renderer renderer in go.GetComponentsInChildren<Renderer>(true))
             {
-                if (renderer is TrailRenderer || renderer is LineRenderer ||
+                if (!renderer.gameObject.activeSelf || renderer is TrailRenderer || renderer is LineRenderer ||
                     renderer.GetType().Name == "ParticleSystemRenderer") continue;
                 if (!hasBounds) { bounds = renderer.bounds; hasBounds = true; }
                 else bounds.Encapsulate(renderer.bounds);
@@ -501,9 +501,9 @@ namespace GarreRel.FatePermanentStorage
             // prefab's possibly non-zero pivot as its clearance height.
             Renderer visual = null;
             Bounds bounds = new Bounds();
-            foreach (Renderer renderer in go.GetComponentsInChildren<Renderer>())
+            foreach (Renderer renderer in go.GetComponentsInChildren<Renderer>(true))
             {
-                if (renderer is TrailRenderer || renderer is LineRenderer ||
+                if (!renderer.gameObject.activeSelf || renderer is TrailRenderer || renderer is LineRenderer ||
                     renderer.GetType().Name == "ParticleSystemRenderer") continue;
                 if (visual == null) { visual = renderer; bounds = renderer.bounds; }
                 else bounds.Encapsulate(renderer.bounds);

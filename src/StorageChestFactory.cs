@@ -184,9 +184,9 @@ namespace GarreRel.FatePermanentStorage
             // float just above the model's top.
             foreach (Renderer renderer in target.GetComponentsInChildren<Renderer>(true))
             {
-                // Inactive renderers are skipped, so a model that is not yet active contributes no
-                // bounds and the fallback height below is used.
-                if (renderer == null || !renderer.gameObject.activeInHierarchy)
+                // Renderers on objects switched off themselves are skipped; a model whose root is
+                // not yet activated still counts.
+                if (renderer == null || !renderer.gameObject.activeSelf)
                     continue;
                 // Trails, lines and particles would stretch the bounds; only the solid model counts.
                 if (renderer is TrailRenderer || renderer is LineRenderer ||
@@ -712,12 +712,12 @@ namespace GarreRel.FatePermanentStorage
 
             bool first = false;
             Bounds bounds = new Bounds();
-            // Only renderers on active objects are collected, since no includeInactive argument is
-            // passed.
-            foreach (Renderer renderer in go.GetComponentsInChildren<Renderer>())
+            // The copy is still inactive, so inactive objects are searched too; renderers on
+            // objects switched off themselves are left out.
+            foreach (Renderer renderer in go.GetComponentsInChildren<Renderer>(true))
             {
                 // Trails, lines and particles are left out of the collider's bounds.
-                if (renderer is TrailRenderer || renderer is LineRenderer ||
+                if (!renderer.gameObject.activeSelf || renderer is TrailRenderer || renderer is LineRenderer ||
                     renderer.GetType().Name == "ParticleSystemRenderer")
                     continue;
                 if (!first)
@@ -1026,12 +1026,12 @@ namespace GarreRel.FatePermanentStorage
 
             Renderer first = null;
             Bounds bounds = new Bounds();
-            // Only renderers on active objects are collected, since no includeInactive argument is
-            // passed.
-            foreach (Renderer renderer in body.GetComponentsInChildren<Renderer>())
+            // The prefab copy is still inactive, so inactive objects are searched too; renderers on
+            // objects switched off themselves (such as hidden text) are left out.
+            foreach (Renderer renderer in body.GetComponentsInChildren<Renderer>(true))
             {
                 // Effect renderers are left out, so the model's own bottom sits on the floor.
-                if (renderer is TrailRenderer || renderer is LineRenderer ||
+                if (!renderer.gameObject.activeSelf || renderer is TrailRenderer || renderer is LineRenderer ||
                     renderer.GetType().Name == "ParticleSystemRenderer")
                     continue;
                 if (first == null)

@@ -92,6 +92,8 @@ namespace GarreRel.FatePermanentStorage
             nextModelScan=Time.unscaledTime+ModelScanInterval;
             prefabs.Clear();
             names.Clear();
+            healerLookupDone=false; extrasAdded=false; // the cleared lists no longer hold them
+            resourceObjects=null; // objects may have been loaded or replaced since the last build
             try
             {
                 AddSceneNpcs();

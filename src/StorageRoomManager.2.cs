@@ -398,7 +398,7 @@ namespace GarreRel.FatePermanentStorage
             {
                 if (record == null) { continue; }
                 if (record.items == null) { record.items = new List<ItemSaveData>(); }
-                if (string.IsNullOrEmpty(record.id)) { record.id = NextChestId(clean); }
+                if (string.IsNullOrEmpty(record.id)) { record.id = NextChestId(file.chests); }
                 if (!ids.Add(record.id))
                 {
                     PermanentStoragePlugin.Log.LogWarning("Dropping duplicate storage chest record " + record.id + ".");
@@ -451,7 +451,7 @@ namespace GarreRel.FatePermanentStorage
             int number = 0;
             foreach (StorageChestRecord record in records)
             {
-                if (record == null) { continue; }
+                if (record == null || record.id == null) { continue; }
                 int separator = record.id.LastIndexOf('_');
                 int value;
                 if (separator >= 0 && int.TryParse(record.id.Substring(separator + 1), out value) && value > number)
@@ -2082,7 +2082,6 @@ namespace GarreRel.FatePermanentStorage
                 saved.Add(data);
             }
             saved.AddRange(overflow);
-            overflow.Clear();
             openChest.Record.items = saved;
         }
 

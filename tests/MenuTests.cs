@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -26,6 +27,10 @@ namespace GarreRel.FatePermanentStorage.Tests
         public void WallAndFloorSlidersRestyleTheLiveRoomAndGoBackAsBefore()
         {
             using var host = new HostRun();
+            // A piece of wall set 0 raised by 1 lifts its wall top; the old set's pieces, destroyed
+            // only at the frame's end, must not lift the new set's ceiling.
+            File.WriteAllText(Path.Combine(host.ConfigFolder, "garrerel.fate.permanentstorage.layout.json"), "{\"walls\":[{\"id\":\"added:1\","
+                + "\"style\":\"Grove Halls|set=0|variant=0|Grove Halls - GroveStone\",\"type\":1,\"added\":true,\"x\":12,\"y\":1,\"z\":12}]}");
             string output = host.Run("Town_Grove", Entrance, "interact", "key F9",
                 "menu Storage room wall set 1", "key F9",
                 "menu Storage room wall set 0", "key F9",
@@ -36,6 +41,7 @@ namespace GarreRel.FatePermanentStorage.Tests
             Assert.Contains("'Wall_Crypt_", crypt);
             Assert.DoesNotContain("'Wall_Grove_", crypt);
             Assert.Contains("'P_Door_Crypt(Clone)'", crypt);
+            Assert.Contains("'Ceiling_Crypt' 288 grid tile(s) at wall-top height 303.20.", HostRun.After(output, "menu Storage room wall set 1"));
             Assert.Contains("'Wall_Grove_", string.Join("\n", first));
             Assert.Equal(first, Nearby(HostRun.After(output, "key F9", 2)));
             string floor = HostRun.After(output, "key F9", 3);
