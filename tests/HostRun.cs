@@ -15,6 +15,7 @@ namespace GarreRel.FatePermanentStorage.Tests
         public string ConfigFolder => Path.Combine(Folder, "config");
         public string SaveFolder => Path.Combine(Folder, "saves");
         public string ConfigFile => File.ReadAllText(Path.Combine(ConfigFolder, "garrerel.fate.permanentstorage.cfg"));
+        public string LayoutPath => Path.Combine(ConfigFolder, "garrerel.fate.permanentstorage.layout.json");
         public string SaveFile(string slot = "1") => File.ReadAllText(Path.Combine(SaveFolder, "FatePermanentStorage_" + slot + ".json"));
 
         public HostRun()

@@ -17,7 +17,7 @@ namespace GarreRel.FatePermanentStorage.Tests
         public void LayoutFileIsAppliedOnTheRoomBuildAndABrokenOneLeavesTheDefault()
         {
             using var host = new HostRun();
-            string file = Path.Combine(host.ConfigFolder, "garrerel.fate.permanentstorage.layout.json");
+            string file = host.LayoutPath;
             File.WriteAllText(file, "{\"walls\":[{\"id\":\"ring:-1:0:NE\",\"style\":\"" + Style + "\",\"removed\":true},"
                 + "{\"id\":\"added:1\",\"style\":\"" + Style + "\",\"type\":1,\"added\":true,\"x\":12,\"z\":12}],"
                 + "\"ceiling\":[{\"x\":-1,\"z\":-1,\"removed\":true}]}");

@@ -29,7 +29,7 @@ namespace GarreRel.FatePermanentStorage.Tests
             using var host = new HostRun();
             // A piece of wall set 0 raised by 1 lifts its wall top; the old set's pieces, destroyed
             // only at the frame's end, must not lift the new set's ceiling.
-            File.WriteAllText(Path.Combine(host.ConfigFolder, "garrerel.fate.permanentstorage.layout.json"), "{\"walls\":[{\"id\":\"added:1\","
+            File.WriteAllText(host.LayoutPath, "{\"walls\":[{\"id\":\"added:1\","
                 + "\"style\":\"Grove Halls|set=0|variant=0|Grove Halls - GroveStone\",\"type\":1,\"added\":true,\"x\":12,\"y\":1,\"z\":12}]}");
             string output = host.Run("Town_Grove", Entrance, "interact", "key F9",
                 "menu Storage room wall set 1", "key F9",
