@@ -332,7 +332,7 @@ namespace GarreRel.FatePermanentStorage
         }
 
         private int tickCount;
-        private bool groveReported;
+        private bool townReported;
 
         private StorageKeeper keeper;
         private GameObject placementPreview;
@@ -373,11 +373,11 @@ namespace GarreRel.FatePermanentStorage
             // Door audio is cached while a dungeon scene is active, checked on every 30th tick.
             if (tickCount % 30 == 0 && activeScene.IsValid() && activeScene.name.IndexOf("Dungeon", StringComparison.OrdinalIgnoreCase) >= 0)
                 StorageDoorAudio.TryCache();
-            // The first tick in any "Town_" scene logs a diagnostic line once; groveReported is
+            // The first tick in any "Town_" scene logs a diagnostic line once; townReported is
             // reset by OnSceneLoaded so each new town reports again.
-            if (!groveReported && activeScene.IsValid() && activeScene.name.StartsWith("Town_", StringComparison.OrdinalIgnoreCase))
+            if (!townReported && activeScene.IsValid() && activeScene.name.StartsWith("Town_", StringComparison.OrdinalIgnoreCase))
             {
-                groveReported = true;
+                townReported = true;
                 if (interactableLayer == 0)
                 {
                     try { interactableLayer = FindInteractableLayer(); }
@@ -597,7 +597,7 @@ namespace GarreRel.FatePermanentStorage
         private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
         {
             PermanentStoragePlugin.Log.LogInfo("Scene loaded: '" + scene.name + "' (" + mode + ").");
-            groveReported = false;
+            townReported = false;
             int generation = ++setupGeneration;
             StartCoroutine(SetupTownWhenReady(generation));
         }
@@ -1986,10 +1986,10 @@ namespace GarreRel.FatePermanentStorage
             string text;
             if (placingChest)
             {
-                string valid = placementValid
+                string action = placementValid
                     ? (movingChest != null ? "Left Click Move Here" : "Left Click Place")
                     : "Move to a clear spot";
-                text = valid + "   R Rotate   Right Click / Esc Cancel";
+                text = action + "   R Rotate   Right Click / Esc Cancel";
             }
             else if (!string.IsNullOrEmpty(placementHint) && Time.time <= placementHintUntil)
             {
@@ -2313,10 +2313,9 @@ namespace GarreRel.FatePermanentStorage
             if (PlayerUI.InstanceExists())
             {
                 PlayerUI ui = PlayerUI.Instance;
-                // The close handler is added with Delegate.Combine and removed with -= in
-                // DetachStorageEvents; together with the three stash events it saves every change
-                // while the chest is open.
-                ui.onClosedTabs = (System.Action)System.Delegate.Combine(ui.onClosedTabs, new System.Action(OnStorageClosed));
+                // The close handler is added here and removed in DetachStorageEvents; together with
+                // the three stash events it saves every change while the chest is open.
+                ui.onClosedTabs += OnStorageClosed;
                 InventoryUI inventoryUi = ui.InventoryUI;
                 if (inventoryUi != null)
                 {
@@ -2463,7 +2462,7 @@ namespace GarreRel.FatePermanentStorage
 
         private void ShowHiddenStashes()
         {
-            foreach (GameObject item in hiddenStashes) if (item != null) item.SetActive(true);
+            foreach (GameObject stash in hiddenStashes) if (stash != null) stash.SetActive(true);
             hiddenStashes.Clear();
         }
 
