@@ -21,10 +21,9 @@ using UnityEngine.SceneManagement;
 namespace GarreRel.FatePermanentStorage
 {
     /// <summary>
-    /// The id string here repeats the Guid constant, which also names the Harmony instance created
-    /// in Awake.
+    /// The plugin id is the Guid constant, which also names the Harmony instance created in Awake.
     /// </summary>
-    [BepInPlugin("garrerel.fate.permanentstorage", "FATE Permanent Storage", "0.8.7")]
+    [BepInPlugin(Guid, "FATE Permanent Storage", "0.8.7")]
     public sealed class PermanentStoragePlugin : BaseUnityPlugin
     {
         public const string Guid = "garrerel.fate.permanentstorage";
