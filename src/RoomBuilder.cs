@@ -14,7 +14,7 @@ namespace GarreRel.FatePermanentStorage
         public const int CeilingTilePadding = 6;
 
         private const float CeilingHeight = 3.2f; // wall height
-        private const float RoofEdgeOffset = 1.5429688f;
+        internal const float RoofEdgeOffset = 1.5429688f;
         private const float ExitDoorLocalX = 3f; // local X of the door (and the door opening), shared with the walls and colliders
         private const float ExitDoorLocalZ = -1.5f; // local Z of the themed door, outside the south wall
 
@@ -145,8 +145,7 @@ namespace GarreRel.FatePermanentStorage
 
         private static bool IsDefaultCeilingCell(int x, int z)
         {
-            bool outer = x < 0 || x >= Cells || z < 0 || z >= Cells;
-            return outer;
+            return x < 0 || x >= Cells || z < 0 || z >= Cells;
         }
 
         private static CeilingTileMarker CreateCeilingTile(int x, int z)
@@ -926,7 +925,7 @@ namespace GarreRel.FatePermanentStorage
             TemplateData[] all = SingletonBehaviour<FateDB>.Instance.allTemplates;
             if (all == null) return null;
 
-            TemplateData groveMapZero = null;
+            TemplateData firstGroveTemplate = null;
             foreach (TemplateData template in all)
             {
                 if (template == null || template.wallSets == null || template.wallSets.Count == 0) continue;
@@ -934,12 +933,12 @@ namespace GarreRel.FatePermanentStorage
                 if (!string.IsNullOrEmpty(template.templateName)
                     && template.templateName.IndexOf("grove", StringComparison.OrdinalIgnoreCase) >= 0)
                     return template;
-                if (groveMapZero == null)
-                    groveMapZero = template;
+                if (firstGroveTemplate == null)
+                    firstGroveTemplate = template;
             }
 
-            if (groveMapZero != null)
-                return groveMapZero;
+            if (firstGroveTemplate != null)
+                return firstGroveTemplate;
 
             foreach (TemplateData template in all)
                 if (template != null && template.wallSets != null && template.wallSets.Count > 0)
