@@ -114,9 +114,9 @@ namespace GarreRel.FatePermanentStorage
             EnsureIconSprite(db);
             EnsureWorldDropPrefab(db);
 
-            List<ItemData> traversable = new List<ItemData>(items);
-            traversable.Add(item);
-            allItemsRef(db) = traversable.ToArray();
+            List<ItemData> extended = new List<ItemData>(items);
+            extended.Add(item);
+            allItemsRef(db) = extended.ToArray();
             indexRef(db) = -1;
             Data = item;
             registered = true;
@@ -396,8 +396,7 @@ namespace GarreRel.FatePermanentStorage
                 return worldDropPrefab;
             if (!FateDB.InstanceExists())
                 return null;
-            GameObject prefab = EnsureWorldDropPrefab(FateDB.Instance);
-            return prefab;
+            return EnsureWorldDropPrefab(FateDB.Instance);
         }
 
         public static bool HasOne()

@@ -229,7 +229,7 @@ namespace GarreRel.FatePermanentStorage
             // its material exist.
             if (text3d.font != null && text3d.fontMaterial != null)
             {
-                text3d.outlineColor = (Color32)new Color(0.12f, 0.075f, 0.035f, 1f);
+                text3d.outlineColor = new Color(0.12f, 0.075f, 0.035f, 1f);
                 text3d.outlineWidth = 0.18f;
             }
             text3d.rectTransform.sizeDelta = new Vector2(3.2f, 0.42f);
@@ -710,7 +710,7 @@ namespace GarreRel.FatePermanentStorage
         {
             BoxCollider box = go.AddComponent<BoxCollider>();
 
-            bool first = false;
+            bool haveBounds = false;
             Bounds bounds = new Bounds();
             // The copy is still inactive, so inactive objects are searched too; renderers on
             // objects switched off themselves are left out.
@@ -720,10 +720,10 @@ namespace GarreRel.FatePermanentStorage
                 if (!renderer.gameObject.activeSelf || renderer is TrailRenderer || renderer is LineRenderer ||
                     renderer.GetType().Name == "ParticleSystemRenderer")
                     continue;
-                if (!first)
+                if (!haveBounds)
                 {
                     bounds = renderer.bounds;
-                    first = true;
+                    haveBounds = true;
                 }
                 else
                 {
@@ -735,7 +735,7 @@ namespace GarreRel.FatePermanentStorage
             // centered on the bounds, converted into the root's local space, and each size is
             // clamped: width and depth to 1..4, height to 1.5..4. For example, a measured size of
             // (0.5, 3, 6) becomes (1, 3, 4).
-            if (first && bounds.size.sqrMagnitude > 0.01f)
+            if (haveBounds && bounds.size.sqrMagnitude > 0.01f)
             {
                 box.center = go.transform.InverseTransformPoint(bounds.center);
                 box.size = new Vector3(
@@ -774,14 +774,14 @@ namespace GarreRel.FatePermanentStorage
                 // Icons copied from the template are reused. Those with a SpriteRenderer on the
                 // same object get the chest mark, a white tint and scale 3.8, the same scale a new
                 // marker uses; those without one are removed with a deferred Destroy.
-                foreach (MiniMapIconUI popup in go.GetComponentsInChildren<MiniMapIconUI>(true))
+                foreach (MiniMapIconUI icon in go.GetComponentsInChildren<MiniMapIconUI>(true))
                 {
-                    if (popup == null)
+                    if (icon == null)
                         continue;
-                    SpriteRenderer renderer = popup.GetComponent<SpriteRenderer>();
+                    SpriteRenderer renderer = icon.GetComponent<SpriteRenderer>();
                     if (renderer == null)
                     {
-                        UnityEngine.Object.Destroy(popup);
+                        UnityEngine.Object.Destroy(icon);
                         continue;
                     }
                     renderer.sprite = MarkerSprite();

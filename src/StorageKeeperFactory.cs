@@ -140,9 +140,9 @@ namespace GarreRel.FatePermanentStorage
             {
                 if (label != null) UnityEngine.Object.Destroy(label);
             }
-            foreach (InteractableSceneObject raySceneObject in go.GetComponentsInChildren<InteractableSceneObject>(true))
+            foreach (InteractableSceneObject interactable in go.GetComponentsInChildren<InteractableSceneObject>(true))
             {
-                if (raySceneObject != null) UnityEngine.Object.Destroy(raySceneObject);
+                if (interactable != null) UnityEngine.Object.Destroy(interactable);
             }
             foreach (Transform part in go.GetComponentsInChildren<Transform>(true))
             {

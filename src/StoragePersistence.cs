@@ -144,9 +144,9 @@ namespace GarreRel.FatePermanentStorage
             string path = FilePath(slotKey);
             // Every generation is READ, not merely probed: a main file that exists but throws on
             // read must not stop the older generations from being considered.
-            StorageRoomFile best = ReadCandidate(path, slotKey);
-            StorageRoomFile bestFile = best;
-            int bestCount = best != null && best.chests != null ? best.chests.Count : -1;
+            StorageRoomFile mainFile = ReadCandidate(path, slotKey);
+            StorageRoomFile bestFile = mainFile;
+            int bestCount = mainFile != null && mainFile.chests != null ? mainFile.chests.Count : -1;
             for (int generation = 1; generation <= BackupGenerations; generation++)
             {
                 StorageRoomFile candidate = ReadCandidate(BackupPath(path, generation), slotKey);
@@ -158,7 +158,7 @@ namespace GarreRel.FatePermanentStorage
                 }
             }
             if (bestFile == null) return new StorageRoomFile { slotKey = slotKey };
-            if (!ReferenceEquals(bestFile, best))
+            if (!ReferenceEquals(bestFile, mainFile))
             {
                 PermanentStoragePlugin.Log.LogWarning("Recovered " + bestCount + " storage chest record(s) from a prior save generation.");
             }
