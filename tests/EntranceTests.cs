@@ -8,7 +8,7 @@ namespace GarreRel.FatePermanentStorage.Tests
     {
         private const string Placed = "Storage entrance placed in ";
 
-        // Job 2: each storage town by its rule (the Grove's known spot is in StartTests), none elsewhere.
+        // Each storage town by its rule (the Grove's known spot is in StartTests), none elsewhere.
         [Fact]
         public void EachStorageTownGetsItsEntranceByTheRulesAndOtherScenesNone()
         {
@@ -49,7 +49,7 @@ namespace GarreRel.FatePermanentStorage.Tests
             Assert.DoesNotContain("Offset", druantia);
         }
 
-        // Jobs 3 and 4: in through the entrance, out through the exit door (in Typhon, whose name is read from the town).
+        // In through the entrance, out through the exit door (in Typhon, whose name is read from the town).
         [Fact]
         public void EntranceLeadsIntoTheRoomAndTheExitDoorBackToTown()
         {
@@ -69,7 +69,7 @@ namespace GarreRel.FatePermanentStorage.Tests
             Assert.Contains("position=29.30,0.05,-3.80", HostRun.After(output, "status", 1));
         }
 
-        // Job 5: a player whose game save left them inside the room resumes inside it at the next
+        // A player whose game save left them inside the room resumes inside it at the next
         // start; a pet there is moved out.
         [Fact]
         public void PlayerSavedInsideTheRoomResumesInsideAtTheNextStartAndPetsAreMovedOut()
@@ -86,7 +86,7 @@ namespace GarreRel.FatePermanentStorage.Tests
             Assert.Contains("returned to (395.60, 0.05, 278.30)", HostRun.After(output, "interact"));
         }
 
-        // Job 18: the proxy stash neither loads the game's stash nor saves it; a vanilla stash does both.
+        // The proxy stash neither loads the game's stash nor saves it; a vanilla stash does both.
         [Fact]
         public void StashPrefixesSkipTheGamesSaveAndInitOnTheProxyOnly()
         {

@@ -6,7 +6,7 @@ namespace GarreRel.FatePermanentStorage.Tests
 {
     public class KeyTests
     {
-        // Job 13: F10 pins the entrance at the player; refused inside the room, outside a storage town and in a dungeon after one.
+        // F10 pins the entrance at the player; refused inside the room, outside a storage town and in a dungeon after one.
         [Fact]
         public void F10PinsTheEntranceWhereThePlayerStandsOnlyInAStorageTown()
         {
@@ -26,7 +26,7 @@ namespace GarreRel.FatePermanentStorage.Tests
             Assert.Matches(@"\[Entrance TyphonMidhaul\][^\[]*ManualPosition = 25,0,-10\n", host.ConfigFile);
         }
 
-        // Job 14: F9 logs at most 40 objects within 20 m, nearest first (the room holds more).
+        // F9 logs at most 40 objects within 20 m, nearest first (the room holds more).
         [Fact]
         public void F9LogsTheNearest40ObjectsWithin20Metres()
         {
@@ -46,7 +46,7 @@ namespace GarreRel.FatePermanentStorage.Tests
             Assert.Contains("Logged 40 nearby objects", output);
         }
 
-        // Job 7's keys: the answering click places nothing, R turns 90 degrees, a rebound key replaces R.
+        // Placement keys: the answering click places nothing, R turns 90 degrees, a rebound key replaces R.
         [Fact]
         public void RotateKeyTurnsThePreviewAndTheAnsweringClickPlacesNothing()
         {

@@ -10,7 +10,7 @@ namespace GarreRel.FatePermanentStorage.Tests
         private const string Added = "'Wall_Grove_WALL_NW(Clone)' at (4012.00, 300.00, 4012.00)";
         private const string Ceiling = "'Ceiling_Grove(Clone)' at (3997.23, 303.30, 3997.23)";
 
-        // Job 17: the layout file as a player writes it by hand (one default wall piece removed, one
+        // The layout file as a player writes it by hand (one default wall piece removed, one
         // added, one ceiling cell removed) is applied on the room build; a file that is not JSON is
         // reported and the room keeps its default layout.
         [Fact]
