@@ -75,17 +75,11 @@ namespace GarreRel.FatePermanentStorage
         /// <summary>
         /// An offset in the older form was measured from the plain cell centre, before the edge cells
         /// of the surround were pushed outwards (RoomBuilder.DefaultCeilingEdgeOffset). The base
-        /// position holds that push now, so it is taken off the saved offset: RoofEdgeOffset outwards
-        /// on the pushed axis of an edge cell, half of it on both axes of a corner cell.
+        /// position holds that push now, so it is taken off the saved offset.
         /// </summary>
         public static Vector3 NormalizeLegacyOffset(int x, int z, Vector3 saved)
         {
-            bool edgeX = x == -1 || x == RoomBuilder.Cells, edgeZ = z == -1 || z == RoomBuilder.Cells;
-            bool insideX = x >= 0 && x < RoomBuilder.Cells, insideZ = z >= 0 && z < RoomBuilder.Cells;
-            float amount = edgeX && edgeZ ? RoomBuilder.RoofEdgeOffset * 0.5f : RoomBuilder.RoofEdgeOffset;
-            float pushX = edgeX && (edgeZ || insideZ) ? Mathf.Sign(x) * amount : 0f;
-            float pushZ = edgeZ && (edgeX || insideX) ? Mathf.Sign(z) * amount : 0f;
-            return saved - new Vector3(pushX, 0f, pushZ);
+            return saved - RoomBuilder.DefaultCeilingEdgeOffset(x, z);
         }
 
         public static void SetRemoved(int x, int z, bool value)

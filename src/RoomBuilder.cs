@@ -14,7 +14,7 @@ namespace GarreRel.FatePermanentStorage
         public const int CeilingTilePadding = 6;
 
         private const float CeilingHeight = 3.2f; // wall height
-        internal const float RoofEdgeOffset = 1.5429688f;
+        private const float RoofEdgeOffset = 1.5429688f;
         private const float ExitDoorLocalX = 3f; // local X of the door (and the door opening), shared with the walls and colliders
         private const float ExitDoorLocalZ = -1.5f; // local Z of the themed door, outside the south wall
 
@@ -166,7 +166,7 @@ namespace GarreRel.FatePermanentStorage
             return marker;
         }
 
-        private static Vector3 DefaultCeilingEdgeOffset(int x, int z)
+        internal static Vector3 DefaultCeilingEdgeOffset(int x, int z)
         {
             bool outsideX = x == -1 || x == Cells, outsideZ = z == -1 || z == Cells;
             bool corner = outsideX && outsideZ;
